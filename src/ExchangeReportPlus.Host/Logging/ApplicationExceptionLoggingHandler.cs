@@ -23,13 +23,13 @@ public sealed class ApplicationExceptionLoggingHandler(
         {
             await using var scope = scopeFactory.CreateAsyncScope();
             var svc = scope.ServiceProvider.GetRequiredService<ApplicationErrorLogService>();
-            // The user name is recorded only for authenticated requests; path is null when the
-            // request has none.
+            // The user name is recorded only for authenticated requests. The path is the failing
+            // one: Request.Path already holds the /Error re-execution path here.
             await svc.AppendFromExceptionAsync(
                 exception,
                 requestContext: new ApplicationErrorRequestContext(
                     httpContext.TraceIdentifier,
-                    httpContext.Request.Path.HasValue ? httpContext.Request.Path.Value : null,
+                    httpContext.Features.Get<IExceptionHandlerPathFeature>()?.Path,
                     httpContext.Request.Method,
                     (httpContext.User.Identity?.IsAuthenticated ?? false) ? httpContext.User.Identity?.Name : null),
                 defaultCategory: "UnhandledException",

@@ -49,7 +49,8 @@ public static class AccountEndpointExtensions
                                             (IsLocalUrl(returnUrl) ? "&ReturnUrl=" + Uri.EscapeDataString(returnUrl) : string.Empty),
                         permanent: false);
             }
-        }).AllowAnonymous();
+            // AuthService checks the token itself, so a stale form gets the message above, not a 400.
+        }).AllowAnonymous().DisableAntiforgery();
 
         app.MapGet("/account/logout", async (
             HttpContext context,
@@ -79,7 +80,7 @@ public static class AccountEndpointExtensions
     /// <summary>
     /// "//host" and "/\host" are rejected because browsers treat both as links to another host.
     /// </summary>
-    internal static bool IsLocalUrl(string url)
+    internal static bool IsLocalUrl(this string? url)
     {
         return !string.IsNullOrWhiteSpace(url)
             && url.StartsWith('/')

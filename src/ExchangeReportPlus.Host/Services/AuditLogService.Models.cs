@@ -1,5 +1,3 @@
-using ExchangeReportPlus.Infrastructure.Models;
-
 namespace ExchangeReportPlus.Host.Services;
 
 /// <summary>

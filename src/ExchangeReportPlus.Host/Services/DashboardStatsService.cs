@@ -29,7 +29,7 @@ namespace ExchangeReportPlus.Host.Services
             var instanceCount = await _db.ExchangeInstances.CountAsync(ct);
             var enabledInstances = await _db.ExchangeInstances.CountAsync(x => x.IsEnabled, ct);
             // Only definitions with no marketplace removal time count as available.
-            var reportCount = await _db.ReportDefinitions.CountAsync(r => r.HostMarketplaceRemovedUtc is null, ct);
+            var reportCount = await _db.ReportDefinitions.CountAsync(r => r.HostMarketplaceRemovedUtc == null, ct);
 
             var runWindow = s_runWindow;
             var errorWindow = s_errorWindow;

@@ -1,7 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using System;
-using ExchangeReportPlus.Infrastructure.Models;
 
 namespace ExchangeReportPlus.Host.Services;
 

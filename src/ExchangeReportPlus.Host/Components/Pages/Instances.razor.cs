@@ -114,7 +114,7 @@ public class Instances : ComponentBase
     {
         layout?.SetPageTitle("Exchange Instances",
             new BreadcrumbItem("Configuration", "#"),
-            new BreadcrumbItem("Exchange Instances", "/instances", IsCurrentPage: true));
+            new BreadcrumbItem("Exchange Instances", "/instances", IsActive: true));
     }
 
     protected override async Task OnInitializedAsync()
@@ -181,7 +181,7 @@ public class Instances : ComponentBase
         {
             await AuditSvc.AppendAsync(AuditAction.InstanceUpdated, AuditStatus.Success,
                 inst.Name, $"Set as default {InstanceTypeDisplayName(inst.Type)} instance.",
-                targetName: inst.Name);
+                instanceName: inst.Name);
             // The list is reloaded rather than patched in place because SetDefaultAsync may clear
             // IsDefault on other rows. Only the reload shows those changes.
             await LoadAsync();
@@ -538,10 +538,10 @@ public class Instances : ComponentBase
     }
 
     /// <summary>
-    /// Triggered by the footer "Save" button (outside the EditForm). Starts the save
-    /// without waiting for it to finish.
+    /// Triggered by the footer "Save" button (outside the EditForm). Awaits the save so the
+    /// page renders its outcome.
     /// </summary>
-    private void TriggerFormSubmit() => SaveAsync().AndForget();
+    private Task TriggerFormSubmit() => SaveAsync();
 
     /// <summary>
     /// Explicit connectivity check driven by the "Test Connection" button. Saving
@@ -622,7 +622,7 @@ public class Instances : ComponentBase
             // The audit entry is written for every outcome, pass or fail. It uses the raw result
             // message rather than the formatted banner text.
             await AuditSvc.AppendAsync(AuditAction.InstanceTested,
-                testSuccess ? AuditStatus.Success : AuditStatus.Failed, formModel.Name, result.Message, targetName: formModel.Name);
+                testSuccess ? AuditStatus.Success : AuditStatus.Failed, formModel.Name, result.Message, instanceName: formModel.Name);
         }
         finally
         {
@@ -728,14 +728,14 @@ public class Instances : ComponentBase
                 saved = await InstancesService.UpdateAsync(editingId.Value, request);
                 Toast.Success("Instance updated successfully.");
                 await AuditSvc.AppendAsync(AuditAction.InstanceUpdated, AuditStatus.Success, saved.Name,
-                    "Exchange instance updated.", targetName: saved.Name);
+                    "Exchange instance updated.", instanceName: saved.Name);
             }
             else
             {
                 saved = await InstancesService.CreateAsync(request, instanceId);
                 Toast.Success("Instance added successfully.");
                 await AuditSvc.AppendAsync(AuditAction.InstanceAdded, AuditStatus.Success, saved.Name,
-                    "Exchange instance created.", targetName: saved.Name);
+                    "Exchange instance created.", instanceName: saved.Name);
             }
 
             // In Edit mode this also highlights the edited row, because newlyAddedId receives
@@ -782,7 +782,7 @@ public class Instances : ComponentBase
         isTestingId.Remove(inst.Id);
 
         await AuditSvc.AppendAsync(AuditAction.InstanceTested, result.Success ? AuditStatus.Success : AuditStatus.Failed,
-            inst.Name, result.Message, targetName: inst.Name);
+            inst.Name, result.Message, instanceName: inst.Name);
 
         if (result.Success)
             Toast.Success(result.Message);
@@ -810,7 +810,7 @@ public class Instances : ComponentBase
             if (state?.State == InstanceConnectionState.Ready)
             {
                 await AuditSvc.AppendAsync(AuditAction.InstanceUpdated, AuditStatus.Success,
-                    inst.Name, "Live session destroyed and reconnected.", targetName: inst.Name);
+                    inst.Name, "Live session destroyed and reconnected.", instanceName: inst.Name);
                 Toast.Success($"{inst.Name} reconnected.");
             }
             else
@@ -819,14 +819,14 @@ public class Instances : ComponentBase
                 // toast always have a message.
                 var message = string.IsNullOrWhiteSpace(state?.LastError) ? "Reconnect failed." : state!.LastError!;
                 await AuditSvc.AppendAsync(AuditAction.InstanceUpdated, AuditStatus.Failed,
-                    inst.Name, message, targetName: inst.Name);
+                    inst.Name, message, instanceName: inst.Name);
                 Toast.Error(UserFacingMessageFormatter.ForConnectivityTestDisplay(message, inst.Name));
             }
         }
         catch (Exception ex)
         {
             await AuditSvc.AppendAsync(AuditAction.InstanceUpdated, AuditStatus.Failed,
-                inst.Name, ex.Message, targetName: inst.Name);
+                inst.Name, ex.Message, instanceName: inst.Name);
             try
             {
                 await ErrorRecorder.RecordAsync("Instances.Reconnect", ex, inst.Id.ToString());
@@ -896,7 +896,7 @@ public class Instances : ComponentBase
         if (deleted)
         {
             await AuditSvc.AppendAsync(AuditAction.InstanceDeleted, AuditStatus.Success,
-                deleteConfirmName, "Exchange instance removed.", targetName: deleteConfirmName);
+                deleteConfirmName, "Exchange instance removed.", instanceName: deleteConfirmName);
             await LoadAsync();
             // Deleting changes the available instances, so listeners are told, just as after a
             // save.

@@ -102,7 +102,10 @@ public partial class ReportRunner : IDisposable
             // present in the first row, then every defined column. An empty result set therefore
             // still shows headers.
             if (resultColumnFields.Count > 0)
-                return columns.Where(c => resultColumnFields.Contains(c.Field)).ToList();
+            {
+                var matched = columns.Where(c => resultColumnFields.Contains(c.Field)).ToList();
+                return matched.Count > 0 ? matched : resultColumnFields.Select(f => new ColumnDefinition { Field = f, Label = f }).ToList();
+            }
 
             if (rows.Count > 0)
             {
@@ -166,8 +169,7 @@ public partial class ReportRunner : IDisposable
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         // When no defined column matches the returned keys, the raw keys are used so the grid is
-        // not left empty; ResultColumns then filters columns by these keys and may still yield
-        // none.
+        // not left empty; ResultColumns then shows them as plain columns.
         if (resultColumnFields.Count == 0)
             resultColumnFields = keys;
     }

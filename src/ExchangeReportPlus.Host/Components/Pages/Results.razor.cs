@@ -561,7 +561,7 @@ public class Results : ComponentBase
         // spinner shows.
         layout?.SetPageTitle("Reports History", new List<BreadcrumbItem>
         {
-            new("Reports", "#", isActive: false),
+            new("Reports", "#", IsActive: false),
             new("Reports History", "/results")
         });
         await LoadAsync();

@@ -66,7 +66,7 @@ public partial class Settings
     {
         layout?.SetPageTitle("Settings", [
             new BreadcrumbItem("Administration", "#"),
-            new BreadcrumbItem("Settings", "/settings", isActive: true)]);
+            new BreadcrumbItem("Settings", "/settings", IsActive: true)]);
     }
 
     protected override async Task OnInitializedAsync()
@@ -338,7 +338,7 @@ public partial class Settings
 
             var detail = await LicenseService.GetDetailAsync();
             var decision = LicensedReportRules.EvaluateRun(detail);
-            if (decision != ReportRunDecision.Allow)
+            if (decision != ReportRunDecision.Allowed)
             {
                 Toast.Error(UserFacingMessageFormatter.ForReportLicense(decision));
                 return;

@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace ExchangeReportPlus.Infrastructure.Database;
 
 /// <summary>ExchangeInstance.ConfigJson of an "OnPrem" instance.</summary>
@@ -30,4 +32,14 @@ public class ExchangeOnlineConfig
     public string ClientId { get; set; } = string.Empty;
     public string CertificatePath { get; set; } = string.Empty;
     public string EncryptedCertPassword { get; set; } = string.Empty;
+}
+
+/// <summary>Reads and writes ExchangeInstance.ConfigJson (camelCase, as the seed writes it).</summary>
+public static class InstanceConfigJson
+{
+    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web);
+
+    public static T Read<T>(string json) where T : new() => JsonSerializer.Deserialize<T>(json, Options) ?? new T();
+
+    public static string Write<T>(T config) => JsonSerializer.Serialize(config, Options);
 }
