@@ -16,7 +16,7 @@ public static class UserFacingMessageFormatter
             "The certificate of {0} is not registered with its app. Upload the .cer file to the app registration in Entra ID, then test again."),
         (Rx("password may be incorrect|provided password|invalid password|network password"),
             "The certificate password of {0} is wrong, so the certificate cannot be opened."),
-        (Rx("CertificateFilePath|Could not find file|certificate file|find the certificate|FileNotFound"),
+        (Rx("CertificateFilePath|Could not find file|Cannot find path|certificate file|find the certificate|FileNotFound"),
             "The certificate file of {0} was not found. Upload or generate the certificate again."),
         (Rx("cannot find the computer|No such host|could not be resolved|name resolution|host is unknown"),
             "The Exchange server of {0} could not be found. Check the server name and that it can be reached from this computer."),

@@ -25,21 +25,25 @@ public sealed class MarketplaceRegistryClient(IHttpClientFactory httpFactory)
     public async Task<RegistryReportDto> InstallAsync(RegistryConnection c, Guid reportId, string installationId, CancellationToken ct = default)
     {
         using var res = await SendAsync(c, HttpMethod.Post, $"/api/reports/{reportId}/install",
-            JsonContent.Create(new { installationId }), ct);
+            new { installationId }, ct);
         return await res.Content.ReadFromJsonAsync<RegistryReportDto>(ct)
             ?? throw new InvalidOperationException("The registry returned no report package.");
     }
 
-    private async Task<HttpResponseMessage> SendAsync(RegistryConnection c, HttpMethod method, string path, HttpContent? content, CancellationToken ct)
+    private async Task<HttpResponseMessage> SendAsync(RegistryConnection c, HttpMethod method, string path, object? body, CancellationToken ct)
     {
         var http = httpFactory.CreateClient("MarketplaceRegistry");
-        using var req = new HttpRequestMessage(method, c.BaseUrl + path) { Content = content };
-        req.Headers.Authorization = new("Bearer", await GetTokenAsync(http, c, ct));
-        var res = await http.SendAsync(req, ct);
-        // A token the registry no longer accepts (e.g. it restarted) is dropped, so the next call gets a new one.
-        if (res.StatusCode == HttpStatusCode.Unauthorized)
+        for (var retried = false; ; retried = true)
+        {
+            using var req = new HttpRequestMessage(method, c.BaseUrl + path) { Content = body is null ? null : JsonContent.Create(body) };
+            req.Headers.Authorization = new("Bearer", await GetTokenAsync(http, c, ct));
+            var res = await http.SendAsync(req, ct);
+            if (res.StatusCode != HttpStatusCode.Unauthorized || retried)
+                return res.EnsureSuccessStatusCode();
+            // A token the registry no longer accepts (e.g. it restarted) is dropped and the call made once more with a new one.
+            res.Dispose();
             _tokens.TryRemove(Key(c), out _);
-        return res.EnsureSuccessStatusCode();
+        }
     }
 
     private async Task<string> GetTokenAsync(HttpClient http, RegistryConnection c, CancellationToken ct)

@@ -1185,6 +1185,7 @@ public class Instances : ComponentBase
         // enabled.
         builder.AddAttribute(18, "disabled", inst.IsDefault && CountInstancesOfType(inst.Type) == 1);
         builder.AddAttribute(19, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => OnDefaultToggledAsync(inst, e)));
+        builder.SetUpdatesAttributeName("checked");
         builder.CloseElement();
         builder.AddMarkupContent(20, "<span></span>");
         builder.CloseElement();
