@@ -4,6 +4,9 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 
+// Each test class hosts its own app with PowerShell sessions; one at a time keeps the page tests' waits short.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ExchangeReportPlus.Tests;
 
 /// <summary>

@@ -71,8 +71,9 @@ public sealed class InstancesTests(AppFactory app) : IClassFixture<AppFactory>, 
     private static IElement Btn(IRenderedComponent<Instances> cut, string text) =>
         cut.FindAll("button").First(b => b.TextContent.Trim() == text);
 
+    /// <summary>Waits for the input: a change of type re-renders the form after queued work.</summary>
     private static IElement Input(IRenderedComponent<Instances> cut, string placeholder) =>
-        cut.Find($"input[placeholder='{placeholder.Replace(@"\", @"\\")}']");
+        cut.WaitForElement($"input[placeholder='{placeholder.Replace(@"\", @"\\")}']", Wait);
 
     private static string Banner(IRenderedComponent<Instances> cut) =>
         string.Join(" | ", cut.FindAll(".modal .alert").Select(a => a.TextContent.Trim()));
