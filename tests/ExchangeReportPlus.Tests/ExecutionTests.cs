@@ -106,17 +106,21 @@ public sealed class ExecutionTests(AppFactory app) : IClassFixture<AppFactory>, 
     private IRenderedComponent<ReportRunner> Open(string category, string code, Guid? instance, BunitContext? ctx = null)
     {
         var cut = (ctx ?? Ctx()).Render<ReportRunner>(p => p.Add(x => x.Category, category).Add(x => x.Code, code));
-        cut.WaitForAssertion(() => cut.Find(".erp-report-collapse-header").Click(), Wait);
-        if (instance is { } id) cut.Find("select").Change(id.ToString());
+        cut.Soon(() => cut.Find(".erp-report-collapse-header")).Click();
+        cut.Soon(() => cut.Find(".erp-report-collapse-icon--open"));
+        if (instance is { } id) cut.Soon(() => cut.Find("select")).Change(id.ToString());
         return cut;
     }
 
-    private static IElement Btn<T>(IRenderedComponent<T> cut, string text) where T : IComponent => cut.FindAll("button").First(b => b.TextContent.Trim() == text);
+    private static IElement Btn<T>(IRenderedComponent<T> cut, string text) where T : IComponent => cut.Soon(() => cut.FindAll("button").First(b => b.TextContent.Trim() == text));
+
+    /// <summary>Clicks and waits for the handler to end: the run, or the export's JS call, comes after awaited work.</summary>
+    private static void Press(IElement button) => Assert.True(button.ClickAsync(new()).Wait(Wait));
 
     private static void Generate<T>(IRenderedComponent<T> cut, string expected) where T : IComponent
     {
-        Btn(cut, "Generate Report").Click();
-        cut.WaitForAssertion(() => Assert.Contains(expected, cut.Markup), Wait);
+        Press(Btn(cut, "Generate Report"));
+        cut.Soon(() => Assert.Contains(expected, cut.Markup));
     }
 
     private static string Txt<T>(IRenderedComponent<T> cut) where T : IComponent
@@ -131,15 +135,21 @@ public sealed class ExecutionTests(AppFactory app) : IClassFixture<AppFactory>, 
     {
         var onprem = await Instance();
         var cut = Open("onprem", "onprem-mailbox-size-report", onprem);
-        Assert.Contains("Mailbox Size Report", cut.Markup);
-        Assert.Contains("Size, item count and last logon of each mailbox.", cut.Markup);
-        Assert.Contains("Connected — reports enabled.", cut.Markup);
-        Assert.Contains("Available columns", cut.Markup);
+        cut.Soon(() =>
+        {
+            Assert.Contains("Mailbox Size Report", cut.Markup);
+            Assert.Contains("Size, item count and last logon of each mailbox.", cut.Markup);
+            Assert.Contains("Connected — reports enabled.", cut.Markup);
+            Assert.Contains("Available columns", cut.Markup);
+        });
 
         var exo = Open("exo", "exo-message-trace", null);
-        var dates = exo.FindAll("input[type=date]").Select(d => d.GetAttribute("value")).ToList();
-        Assert.Equal([DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), DateTime.Today.ToString("yyyy-MM-dd")], dates);
-        Assert.Contains("Message Trace", exo.Markup);
+        exo.Soon(() =>
+        {
+            var dates = exo.FindAll("input[type=date]").Select(d => d.GetAttribute("value")).ToList();
+            Assert.Equal([DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), DateTime.Today.ToString("yyyy-MM-dd")], dates);
+            Assert.Contains("Message Trace", exo.Markup);
+        });
     }
 
     [Fact]
@@ -152,11 +162,15 @@ public sealed class ExecutionTests(AppFactory app) : IClassFixture<AppFactory>, 
         Assert.Contains("Total", cut.Find(".card-label small").TextContent);
 
         cut.Find("input[placeholder='Search results…']").Input("Finance Shared");
-        Assert.Contains($"1 of {mailboxes} row(s)", cut.Markup);
+        cut.Soon(() => Assert.Contains($"1 of {mailboxes} row(s)", cut.Markup));
         cut.Find("input[placeholder='Search results…']").Input("");
         cut.FindAll("th").First(t => t.TextContent.Contains("Total Size")).Click();
-        var bytes = Column(cut, 4).Select(s => long.Parse(s[(s.IndexOf('(') + 1)..s.IndexOf(" bytes")].Replace(",", ""))).ToList();
-        Assert.Equal(bytes.Order(), bytes);
+        cut.Soon(() =>
+        {
+            var bytes = Column(cut, 4).Select(s => long.Parse(s[(s.IndexOf('(') + 1)..s.IndexOf(" bytes")].Replace(",", ""))).ToList();
+            Assert.Equal(mailboxes, bytes.Count); // the search is cleared (one page)
+            Assert.Equal(bytes.Order(), bytes);
+        });
 
         cut.FindAll("input[type=number]")[0].Change("5");
         Generate(cut, "5 row(s)");
@@ -166,8 +180,11 @@ public sealed class ExecutionTests(AppFactory app) : IClassFixture<AppFactory>, 
         var trace = Open("exo", "exo-message-trace", await Instance(online: true));
         trace.FindAll("input[type=date]")[0].Change(DateTime.Today.AddDays(-9).ToString("yyyy-MM-dd"));
         Generate(trace, "row(s)");
-        Assert.Equal(25, trace.FindAll("table tbody tr").Count);
-        Assert.Contains("Showing 1–25 of", Txt(trace));
+        trace.Soon(() =>
+        {
+            Assert.Equal(25, trace.FindAll("table tbody tr").Count);
+            Assert.Contains("Showing 1–25 of", Txt(trace));
+        });
     }
 
     [Fact]
@@ -177,11 +194,15 @@ public sealed class ExecutionTests(AppFactory app) : IClassFixture<AppFactory>, 
         var hq = (await Get<InstancesService>().ListAsync()).First(i => i.Name == "HQ On-Premises Exchange").Id;
         await Get<IInstanceConnectionManager>().ConnectAsync(hq);
         var cut = Open("onprem", "onprem-mailbox-size-report", hq);
-        Assert.Contains("Not connected.", cut.Markup);
-        Assert.True(cut.FindAll("button").First(b => b.TextContent.Contains("Waiting for connection")).HasAttribute("disabled"));
+        cut.Soon(() =>
+        {
+            Assert.Contains("Not connected.", cut.Markup);
+            Assert.True(cut.FindAll("button").First(b => b.TextContent.Contains("Waiting for connection")).HasAttribute("disabled"));
+        });
 
         cut.Find("select").Change(onprem.ToString());
         cut.FindAll(".erp-report-collapse-header")[1].Click();
+        cut.Soon(() => cut.Find("input[type=checkbox][checked]"));
         while (cut.FindAll("input[type=checkbox][checked]").FirstOrDefault() is { } box) box.Change(false);
         Generate(cut, "Select at least one column.");
         Btn(cut, "Reset to defaults").Click();
@@ -209,11 +230,11 @@ public sealed class ExecutionTests(AppFactory app) : IClassFixture<AppFactory>, 
         Btn(cut, "Saved").Click();
         cut.WaitForAssertion(() => Assert.Equal("Result unsaved.", LastToast()));
 
-        Btn(cut, "Export CSV").Click();
+        Press(Btn(cut, "Export CSV"));
         var csv = Encoding.UTF8.GetString(Convert.FromBase64String(Download(ctx))).Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
         Assert.Equal(rows + 1, csv.Length);
         Assert.All(Column(cut, 2), email => Assert.Contains(csv, line => line.Contains(email)));
-        Btn(cut, "Export PDF").Click();
+        Press(Btn(cut, "Export PDF"));
         Assert.StartsWith("%PDF", Encoding.ASCII.GetString(Convert.FromBase64String(Download(ctx)))[..4]);
         Assert.Equal("application/pdf", Download(ctx, 2));
 
@@ -221,10 +242,10 @@ public sealed class ExecutionTests(AppFactory app) : IClassFixture<AppFactory>, 
         var reportId = await Report("onprem-distribution-group-members");
         var before = await Svc.CountForReportAsync(reportId);
         cut.FindAll("button").First(b => b.TextContent.Contains("History")).Click();
-        cut.FindAll(".modal button[title='Load this result']").Last().Click();
-        Assert.StartsWith("Loaded result from", LastToast());
+        cut.Soon(() => cut.FindAll(".modal button[title='Load this result']").Last()).Click();
+        cut.Soon(() => Assert.StartsWith("Loaded result from", LastToast()));
         cut.FindAll("button").First(b => b.TextContent.Contains("History")).Click();
-        cut.FindAll(".modal button[title='Export CSV']")[0].Click();
+        Press(cut.Soon(() => cut.FindAll(".modal button[title='Export CSV']")[0]));
         Assert.EndsWith(".csv", Download(ctx, 1));
         cut.FindAll(".modal button[title='Delete']")[0].Click();
         cut.WaitForAssertion(() => Assert.Equal(before - 1, cut.FindAll(".modal tbody tr").Count));
@@ -241,7 +262,7 @@ public sealed class ExecutionTests(AppFactory app) : IClassFixture<AppFactory>, 
         var nav = await Get<IReportNavigationService>().LoadAsync();
         Assert.Contains(nav.Favorites, r => r.Id == id);
         Assert.Equal(id, nav.RecentlyViewed[0].Id);
-        cut.Find("button[title='Remove from favorites']").Click();
+        cut.Soon(() => cut.Find("button[title='Remove from favorites']")).Click();
         cut.WaitForAssertion(() => Assert.Equal("Removed from favorites.", LastToast()));
         Assert.False(await Get<IReportNavigationService>().IsFavoriteAsync(id));
     }
@@ -261,16 +282,16 @@ public sealed class ExecutionTests(AppFactory app) : IClassFixture<AppFactory>, 
 
         cut.Find("input[placeholder='Filter by report...']").Input("Mailbox");
         Btn(cut, "Search").Click();
-        Assert.All(Column(cut, 0), name => Assert.Contains("Mailbox", name));
+        cut.Soon(() => Assert.All(Column(cut, 0), name => Assert.Contains("Mailbox", name)));
         Btn(cut, "Reset").Click();
-        Assert.Contains($"Showing 1–20 of {total}", Txt(cut));
+        cut.Soon(() => Assert.Contains($"Showing 1–20 of {total}", Txt(cut)));
 
         cut.FindAll("button[title='View Results']")[0].Click();
-        Assert.Equal(newest.RowCount, cut.FindAll(".modal tbody tr").Count);
-        cut.FindAll("button[title='Export CSV']")[0].Click();
+        cut.Soon(() => Assert.Equal(newest.RowCount, cut.FindAll(".modal tbody tr").Count));
+        Press(cut.FindAll("button[title='Export CSV']")[0]);
         Assert.StartsWith("License_Overview_", Download(ctx, 1));
         cut.FindAll("button[title='Delete']")[0].Click();
-        Assert.Contains("Delete this execution record?", cut.Markup);
+        cut.Soon(() => Assert.Contains("Delete this execution record?", cut.Markup));
         cut.FindAll(".modal button").Last(b => b.TextContent.Trim() == "Delete").Click();
         cut.WaitForAssertion(() => Assert.Contains($"{total - 1} record(s)", cut.Markup));
         Assert.Null(await Svc.GetByIdAsync(newest.Id));

@@ -68,7 +68,10 @@ public sealed class InstancesTests(AppFactory app) : IClassFixture<AppFactory>, 
         return ctx;
     }
 
-    private static IElement Btn(IRenderedComponent<Instances> cut, string text) =>
+    /// <summary>Waits for the button; <see cref="Button"/> reads it at once (inside a wait's check).</summary>
+    private static IElement Btn(IRenderedComponent<Instances> cut, string text) => cut.Soon(() => Button(cut, text));
+
+    private static IElement Button(IRenderedComponent<Instances> cut, string text) =>
         cut.FindAll("button").First(b => b.TextContent.Trim() == text);
 
     /// <summary>Waits for the input: a change of type re-renders the form after queued work.</summary>
@@ -82,7 +85,7 @@ public sealed class InstancesTests(AppFactory app) : IClassFixture<AppFactory>, 
     private static void Expect(IRenderedComponent<Instances> cut, string expected) => cut.WaitForAssertion(() =>
     {
         Assert.Contains(expected, Banner(cut));
-        Assert.False(Btn(cut, "Test Connection").HasAttribute("disabled"));
+        Assert.False(Button(cut, "Test Connection").HasAttribute("disabled"));
     }, Wait);
 
     private static void TestAndWait(IRenderedComponent<Instances> cut, string expected)
@@ -96,7 +99,7 @@ public sealed class InstancesTests(AppFactory app) : IClassFixture<AppFactory>, 
     private void OpenOnlineForm(IRenderedComponent<Instances> cut, string name)
     {
         Btn(cut, "Add Instance").Click();
-        cut.Find(".modal select").Change("ExchangeOnline");
+        cut.Soon(() => cut.Find(".modal select")).Change("ExchangeOnline");
         Input(cut, "e.g. HQ Exchange").Change(name);
         Input(cut, "yourtenant.onmicrosoft.com").Change(Tenant);
         Input(cut, "xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx").Change(AppId);
@@ -105,8 +108,11 @@ public sealed class InstancesTests(AppFactory app) : IClassFixture<AppFactory>, 
     private void SaveAndExpectAdded(IRenderedComponent<Instances> cut, string name)
     {
         Btn(cut, "Save").Click();
-        cut.WaitForAssertion(() => Assert.Equal("Instance added successfully.", LastToast()), Wait);
-        Assert.Contains(name, cut.Markup);
+        cut.Soon(() =>
+        {
+            Assert.Equal("Instance added successfully.", LastToast());
+            Assert.Contains(name, cut.Markup);
+        });
         using var db = app.NewDb();
         Assert.True(db.ApplicationAuditLogs.Any(a => a.Action == "InstanceAdded" && a.Resource == name));
     }
@@ -118,20 +124,33 @@ public sealed class InstancesTests(AppFactory app) : IClassFixture<AppFactory>, 
     {
         using var ctx = Page(out var cut);
         List<string> Names() => cut.FindAll("tbody tr td:first-child > span:first-child").Select(s => s.TextContent).ToList();
-        Assert.Contains("HQ On-Premises Exchange", Names());
+        cut.Soon(() => Assert.Contains("HQ On-Premises Exchange", Names())); // the list loads after the first render
         cut.FindAll("select").First(s => s.TextContent.Contains("All Types")).Change("ExchangeOnline");
         Btn(cut, "Search").Click();
-        Assert.DoesNotContain("Exchange Server", cut.FindAll("tbody tr").Select(r => r.TextContent));
-        Assert.Contains("Microsoft 365 – Production", Names());
+        cut.Soon(() =>
+        {
+            Assert.DoesNotContain("Exchange Server", cut.FindAll("tbody tr").Select(r => r.TextContent));
+            Assert.Contains("Microsoft 365 – Production", Names());
+        });
         Btn(cut, "Reset").Click();
-        Assert.Equal(Names().Order(StringComparer.OrdinalIgnoreCase), Names());
+        cut.Soon(() =>
+        {
+            Assert.Contains("HQ On-Premises Exchange", Names());
+            Assert.Equal(Names().Order(StringComparer.OrdinalIgnoreCase), Names());
+        });
         cut.Find("th span.cursor-pointer").Click();
-        Assert.Equal(Names().OrderDescending(StringComparer.OrdinalIgnoreCase), Names());
-        Assert.Contains("Showing 1 –", cut.Markup);
+        cut.Soon(() =>
+        {
+            Assert.Equal(Names().OrderDescending(StringComparer.OrdinalIgnoreCase), Names());
+            Assert.Contains("Showing 1 –", cut.Markup);
+        });
         cut.FindAll("tbody tr").First(r => r.TextContent.Contains("HQ On-Premises Exchange")).QuerySelectorAll(".erp-action-cell button")[1].Click();
         Btn(cut, "View Details").Click();
-        Assert.Contains("Instance Details", cut.Markup);
-        Assert.Contains("(stored encrypted)", cut.Markup);
+        cut.Soon(() =>
+        {
+            Assert.Contains("Instance Details", cut.Markup);
+            Assert.Contains("(stored encrypted)", cut.Markup);
+        });
     }
 
     [Fact]
@@ -143,9 +162,9 @@ public sealed class InstancesTests(AppFactory app) : IClassFixture<AppFactory>, 
         Input(cut, "e.g. HQ Exchange").Change(name);
         Input(cut, "e.g. 192.168.1.10 or mail.company.com").Change(Host);
         Input(cut, @"DOMAIN\admin").Change(User);
-        cut.Find(".modal input[type=password]").Change(Password);
+        cut.Soon(() => cut.Find(".modal input[type=password]")).Change(Password);
         TestAndWait(cut, "Connected to Exchange Server");
-        Assert.Equal("dc01.fabrikam.local", Input(cut, "Leave blank to detect from Exchange, or enter by yourself.").GetAttribute("value"));
+        cut.Soon(() => Assert.Equal("dc01.fabrikam.local", cut.Find("input[placeholder^='Leave blank to detect']").GetAttribute("value")));
         SaveAndExpectAdded(cut, name);
 
         await using var db = app.NewDb();
@@ -183,14 +202,14 @@ public sealed class InstancesTests(AppFactory app) : IClassFixture<AppFactory>, 
         OpenOnlineForm(cut, name);
         cut.FindAll("input[name=certSource]")[1].Change(true);
         Btn(cut, "Generate Certificate").Click();
-        cut.WaitForAssertion(() => Btn(cut, "Download public certificate (.cer)"), Wait);
         Btn(cut, "Download public certificate (.cer)").Click();
-        IElement IconButton(string icon) => cut.FindAll("button").First(b => b.QuerySelector("i." + icon) is not null && b.TextContent.Trim() == "");
+        IElement IconButton(string icon) => cut.Soon(() => cut.FindAll("button").First(b => b.QuerySelector("i." + icon) is not null && b.TextContent.Trim() == ""));
         IconButton("flaticon2-download-1").Click();
         IconButton("flaticon2-copy").Click();
+        cut.WaitForAssertion(() => Assert.Equal(2, ctx.JSInterop.Invocations["downloadBase64File"].Count), Wait);
+        cut.WaitForAssertion(() => Assert.Equal("Certificate password copied.", LastToast()), Wait);
         var downloads = ctx.JSInterop.Invocations["downloadBase64File"].Select(i => Convert.FromBase64String((string)i.Arguments[0]!)).ToList();
         var password = (string)ctx.JSInterop.Invocations["copyTextToClipboard"].Single().Arguments[0]!;
-        Assert.Equal("Certificate password copied.", LastToast());
 
         using var cer = X509CertificateLoader.LoadCertificate(downloads[0]);
         using var pfx = X509CertificateLoader.LoadPkcs12(downloads[1], password, X509KeyStorageFlags.Exportable);
@@ -235,10 +254,13 @@ public sealed class InstancesTests(AppFactory app) : IClassFixture<AppFactory>, 
         using var ctx = Page(out var cut);
         OpenOnlineForm(cut, "Guide");
         Btn(cut, "Setup instructions").Click();
-        Assert.Contains("Exchange Online Setup Instructions", cut.Markup);
-        Assert.Contains("Exchange.ManageAsApp", cut.Markup);
+        cut.Soon(() =>
+        {
+            Assert.Contains("Exchange Online Setup Instructions", cut.Markup);
+            Assert.Contains("Exchange.ManageAsApp", cut.Markup);
+        });
         cut.FindComponent<ExchangeOnlineSetupGuideModal>().FindAll("button").Last(b => b.TextContent.Contains("Close")).Click();
-        Assert.DoesNotContain("Exchange Online Setup Instructions", cut.Markup);
+        cut.Soon(() => Assert.DoesNotContain("Exchange Online Setup Instructions", cut.Markup));
     }
 
     [Fact]
@@ -246,11 +268,11 @@ public sealed class InstancesTests(AppFactory app) : IClassFixture<AppFactory>, 
     {
         using var ctx = Page(out var cut);
         Btn(cut, "Add Instance").Click();
-        cut.Find(".modal form").Submit();
+        cut.Soon(() => cut.Find(".modal form")).Submit();
         Expect(cut, "Test the connection successfully before saving.");
         Input(cut, "e.g. 192.168.1.10 or mail.company.com").Change(Host);
         Input(cut, @"DOMAIN\admin").Change(User);
-        cut.Find(".modal input[type=password]").Change(Password);
+        cut.Soon(() => cut.Find(".modal input[type=password]")).Change(Password);
         TestAndWait(cut, "Connected to Exchange Server");
         cut.Find(".modal form").Submit();
         Expect(cut, "Friendly Name is required.");
@@ -278,7 +300,7 @@ public sealed class InstancesTests(AppFactory app) : IClassFixture<AppFactory>, 
         Input(cut, "e.g. 192.168.1.10 or mail.company.com").Change(host);
         Input(cut, "Leave blank to detect from Exchange, or enter by yourself.").Change(dc);
         Input(cut, @"DOMAIN\admin").Change(user);
-        cut.Find(".modal input[type=password]").Change(password);
+        cut.Soon(() => cut.Find(".modal input[type=password]")).Change(password);
         Btn(cut, "Test Connection").Click();
         Expect(cut, expected);
     }

@@ -55,7 +55,7 @@ public sealed class LicenseTests(AppFactory app) : IClassFixture<AppFactory>
     }
 
     private static void Press(IRenderedComponent<Settings> cut, string text) =>
-        cut.FindAll("button").Single(b => b.TextContent.Trim() == text).Click();
+        cut.Soon(() => cut.FindAll("button").Single(b => b.TextContent.Trim() == text)).Click();
 
     private static void ExpectToast(IServiceProvider sp, string text) =>
         Assert.Contains(text, sp.GetRequiredService<ToastService>().Toasts.Select(t => t.Text));
@@ -101,9 +101,12 @@ public sealed class LicenseTests(AppFactory app) : IClassFixture<AppFactory>
 
         cut.Find("input[placeholder='Enter your serial key']").Change(Key);
         Press(cut, "Activate");
-        cut.WaitForAssertion(() => ExpectToast(scope.ServiceProvider, "License activated."));
-        Assert.Contains(">Licensed</span>", cut.Markup);
-        Assert.Equal("ABCD***********5678", cut.Find("input[placeholder='Enter your serial key']").GetAttribute("value"));
+        cut.Soon(() =>
+        {
+            ExpectToast(scope.ServiceProvider, "License activated.");
+            Assert.Contains(">Licensed</span>", cut.Markup);
+            Assert.Equal("ABCD***********5678", cut.Find("input[placeholder='Enter your serial key']").GetAttribute("value"));
+        });
 
         Press(cut, "Upgrade");
         cut.WaitForAssertion(() => ExpectToast(scope.ServiceProvider, "License upgraded."));
@@ -126,8 +129,11 @@ public sealed class LicenseTests(AppFactory app) : IClassFixture<AppFactory>
             await using var circuit = prod.Services.CreateAsyncScope();
             await using var ctx = Ctx(circuit.ServiceProvider, path);
             var cut = ctx.Render<MainLayout>(p => p.Add(x => x.Body, (RenderFragment)(b => b.AddContent(0, "body"))));
-            cut.WaitForAssertion(() => Assert.Contains("The licence server cannot be reached", cut.Find(".alert").TextContent));
-            Assert.EndsWith(path == "/settings" ? path : "/license-blocked", ctx.Services.GetRequiredService<NavigationManager>().Uri);
+            cut.Soon(() =>
+            {
+                Assert.Contains("The licence server cannot be reached", cut.Find(".alert").TextContent);
+                Assert.EndsWith(path == "/settings" ? path : "/license-blocked", ctx.Services.GetRequiredService<NavigationManager>().Uri);
+            });
             if (path != "/settings") continue;
 
             var page = ctx.Render<Settings>();

@@ -28,7 +28,7 @@ public sealed class LogsTests(AppFactory app) : IClassFixture<AppFactory>, IAsyn
     }
 
     private static void Click<TPage>(IRenderedComponent<TPage> cut, string text, string scopeSelector = "") where TPage : Microsoft.AspNetCore.Components.IComponent =>
-        cut.FindAll(scopeSelector + " button").First(b => b.TextContent.Trim() == text).Click();
+        cut.Soon(() => cut.FindAll(scopeSelector + " button").First(b => b.TextContent.Trim() == text)).Click();
 
     private static AngleSharp.Dom.IElement Select<TPage>(IRenderedComponent<TPage> cut, string text) where TPage : Microsoft.AspNetCore.Components.IComponent =>
         cut.FindAll("select").First(s => s.TextContent.Contains(text));
@@ -51,33 +51,40 @@ public sealed class LogsTests(AppFactory app) : IClassFixture<AppFactory>, IAsyn
         await using var ctx = Page<AuditLogs>(out var cut);
         cut.Find("input[placeholder^='Resource']").Input(tag);
         Click(cut, "Search");
-        var rows = cut.FindAll("tbody tr");
-        Assert.Equal(10, rows.Count);
-        Assert.Contains("12 event(s)", cut.Markup);
+        cut.Soon(() =>
+        {
+            Assert.Equal(10, cut.FindAll("tbody tr").Count);
+            Assert.Contains("12 event(s)", cut.Markup);
+        });
         Select(cut, "per page").Change("25");
-        Assert.Equal(12, cut.FindAll("tbody tr").Count);
-        Assert.Contains("SettingsUpdated", cut.FindAll("tbody tr")[10].TextContent); // newest first
-        Assert.Contains("42 ms", cut.FindAll("tbody tr")[10].TextContent);
+        cut.Soon(() =>
+        {
+            Assert.Equal(12, cut.FindAll("tbody tr").Count);
+            Assert.Contains("SettingsUpdated", cut.FindAll("tbody tr")[10].TextContent); // newest first
+            Assert.Contains("42 ms", cut.FindAll("tbody tr")[10].TextContent);
+        });
 
         var selects = cut.FindAll("select");
         selects[0].Change(nameof(AuditAction.InstanceAdded));
         Click(cut, "Search");
-        var row = Assert.Single(cut.FindAll("tbody tr"));
-        Assert.Contains("alice", row.TextContent);
+        cut.Soon(() => Assert.Contains("alice", Assert.Single(cut.FindAll("tbody tr")).TextContent));
 
         cut.Find("input[placeholder='Preset name']").Input(tag);
         Click(cut, "Save filter");
         Click(cut, "Reset");
-        Assert.DoesNotContain(tag, cut.Find("input[placeholder^='Resource']").GetAttribute("value"));
-        var presets = Select(cut, "Saved filters");
-        presets.Change(presets.QuerySelectorAll("option").Single(o => o.TextContent == tag).GetAttribute("value"));
+        cut.Soon(() => Assert.DoesNotContain(tag, cut.Find("input[placeholder^='Resource']").GetAttribute("value")));
+        var preset = cut.Soon(() => Select(cut, "Saved filters").QuerySelectorAll("option").Single(o => o.TextContent == tag).GetAttribute("value"));
+        Select(cut, "Saved filters").Change(preset);
         cut.WaitForAssertion(() => Assert.Single(cut.FindAll("tbody tr")));
         Click(cut, "Delete");
-        Assert.DoesNotContain(cut.FindAll("option"), o => o.TextContent == tag);
+        cut.Soon(() => Assert.DoesNotContain(cut.FindAll("option"), o => o.TextContent == tag));
 
         Click(cut, "View", "tbody");
-        Assert.Equal("Audit Log Detail", cut.Find(".modal-title").TextContent);
-        Assert.Contains(tag + " HQ", cut.Find(".modal-body").TextContent);
+        cut.Soon(() =>
+        {
+            Assert.Equal("Audit Log Detail", cut.Find(".modal-title").TextContent);
+            Assert.Contains(tag + " HQ", cut.Find(".modal-body").TextContent);
+        });
     }
 
     [Fact]
@@ -118,24 +125,30 @@ public sealed class LogsTests(AppFactory app) : IClassFixture<AppFactory>, IAsyn
         await using var ctx = Page<ApplicationErrors>(out var cut);
         cut.Find(".erp-list-filters input").Input(tag);
         Click(cut, "Search");
-        var rows = cut.FindAll("tbody tr").Select(r => Regex.Replace(r.TextContent, @"\s+", " ")).ToList();
-        Assert.Equal(2, rows.Count);
-        Assert.Contains(rows, r => r.Contains("Marketplace.LoadReports Handled Error refused " + tag));
-        Assert.Contains(rows, r => r.Contains("Logger Error Logged " + tag + "System.InvalidOperationException"));
+        cut.Soon(() =>
+        {
+            var rows = cut.FindAll("tbody tr").Select(r => Regex.Replace(r.TextContent, @"\s+", " ")).ToList();
+            Assert.Equal(2, rows.Count);
+            Assert.Contains(rows, r => r.Contains("Marketplace.LoadReports Handled Error refused " + tag));
+            Assert.Contains(rows, r => r.Contains("Logger Error Logged " + tag + "System.InvalidOperationException"));
+        });
 
         cut.Find(".erp-list-filters input").Input(requestId);
         Click(cut, "Search");
-        Assert.Contains("Unhandled", Assert.Single(cut.FindAll("tbody tr")).TextContent);
+        cut.Soon(() => Assert.Contains("Unhandled", Assert.Single(cut.FindAll("tbody tr")).TextContent));
         Click(cut, "View", "tbody");
-        var detail = cut.Find(".modal-body").TextContent;
-        Assert.Contains("POST /account/login", detail);
-        Assert.Contains("Missing content-type boundary", detail);
-        Assert.Contains("at Microsoft.AspNetCore", detail);
+        cut.Soon(() =>
+        {
+            var detail = cut.Find(".modal-body").TextContent;
+            Assert.Contains("POST /account/login", detail);
+            Assert.Contains("Missing content-type boundary", detail);
+            Assert.Contains("at Microsoft.AspNetCore", detail);
+        });
 
         Click(cut, "Close", ".modal-footer");
         Click(cut, "Reset");
         Click(cut, "Clear Log");
-        Assert.Contains("This cannot be undone", cut.Find(".modal-body").TextContent);
+        cut.Soon(() => Assert.Contains("This cannot be undone", cut.Find(".modal-body").TextContent));
         Click(cut, "Clear Log", ".modal-footer");
         cut.WaitForAssertion(() => Assert.Contains("No errors match your search", cut.Markup));
         Assert.Equal(0, (await errors.QueryPagedAsync(null, 1, 10)).Total);

@@ -51,7 +51,7 @@ public sealed class MarketplaceTests(AppFactory app) : IClassFixture<AppFactory>
         ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
         cut = ctx.Render<Marketplace>();
         var c = cut;
-        cut.WaitForAssertion(() => Assert.Matches("report\\(s\\) found|Registry Unreachable", c.Markup), TimeSpan.FromSeconds(15));
+        cut.WaitForAssertion(() => Assert.Matches("report\\(s\\) found|Registry Unreachable", c.Markup), Waits.Timeout);
         return ctx;
     }
 
@@ -79,10 +79,10 @@ public sealed class MarketplaceTests(AppFactory app) : IClassFixture<AppFactory>
         Assert.Contains("Exchange Server", Card(cut, "Distribution Group Members").TextContent);
 
         cut.Find("input[placeholder='Search report...']").Input("mailbox");
-        Assert.Equal("2", Found(cut));
+        cut.Soon(() => Assert.Equal("2", Found(cut)));
         cut.Find("input[placeholder='Search report...']").Input("");
         cut.FindAll("select")[0].Change("ExchangeOnline");
-        Assert.Equal(all.Count(r => r.Category == "ExchangeOnline").ToString(), Found(cut));
+        cut.Soon(() => Assert.Equal(all.Count(r => r.Category == "ExchangeOnline").ToString(), Found(cut)));
         cut.FindAll("select")[0].Change("");
         cut.FindAll("button").First(b => b.TextContent.Trim() == "Refresh").Click();
         cut.WaitForAssertion(() => Assert.Equal(all.Count.ToString(), Found(cut)));
@@ -111,7 +111,7 @@ public sealed class MarketplaceTests(AppFactory app) : IClassFixture<AppFactory>
         await SetRow(report.Code, "0.1.0", firstInstall);
         using var ctx = Page(out var cut);
         cut.FindAll("select")[1].Change("update");
-        Assert.Contains($"Update v{report.Version}", Card(cut, report.Name).TextContent);
+        cut.Soon(() => Assert.Contains($"Update v{report.Version}", Card(cut, report.Name).TextContent));
         Button(Card(cut, report.Name), "Update").Click();
         cut.WaitForAssertion(() => Assert.Equal(report.Version, Row(report.Code).Version));
         var row = Row(report.Code);
@@ -152,10 +152,13 @@ public sealed class MarketplaceTests(AppFactory app) : IClassFixture<AppFactory>
         }
         using var ctx = Page(out var cut);
         Button(Card(cut, report.Name), "Uninstall").Click();
-        Assert.Contains("Uninstall report?", cut.Markup);
-        cut.FindAll("button").First(b => b.TextContent.Trim() == "Yes, uninstall").Click();
-        cut.WaitForAssertion(() => Assert.Contains($"\"{report.Name}\" was uninstalled from this Host.", Toasts()));
-        Assert.Contains("Install", Card(cut, report.Name).TextContent);
+        cut.Soon(() => Assert.Contains("Uninstall report?", cut.Markup));
+        cut.Soon(() => cut.FindAll("button").First(b => b.TextContent.Trim() == "Yes, uninstall")).Click();
+        cut.Soon(() =>
+        {
+            Assert.Contains($"\"{report.Name}\" was uninstalled from this Host.", Toasts());
+            Assert.Contains("Install", Card(cut, report.Name).TextContent);
+        });
         Assert.DoesNotContain((await Get<IReportNavigationService>().LoadAsync()).AvailableReports, r => r.Code == report.Code);
         Assert.False(Assert.Single(await Get<ReportExecutionService>().ListForReportAsync(report.Id)).ReportInstalledOnHost);
         Assert.NotEmpty(Audit("ReportUninstalled", report.Name));

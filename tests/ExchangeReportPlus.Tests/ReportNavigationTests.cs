@@ -72,7 +72,7 @@ public sealed class ReportNavigationTests(AppFactory app) : IClassFixture<AppFac
         cut.FindAll(selector).Select(a => a.TextContent.Trim()).Where(t => t.Contains(tag)).ToList();
 
     private static void Click<T>(IRenderedComponent<T> cut, string selector, string text) where T : IComponent =>
-        cut.FindAll(selector).First(e => e.TextContent.Trim().StartsWith(text)).Click();
+        cut.Soon(() => cut.FindAll(selector).First(e => e.TextContent.Trim().StartsWith(text))).Click();
 
     [Fact]
     public async Task Side_menu_shows_quick_access_history_view_all_and_search_with_one_dropdown_open()
@@ -88,10 +88,13 @@ public sealed class ReportNavigationTests(AppFactory app) : IClassFixture<AppFac
         Assert.NotNull(cut.Find("input.erp-report-nav-filter[placeholder='Search report...']"));
 
         Click(cut, ".menu-toggle", "Favorites");
-        Assert.Equal([$"{tag} Starred"], Links(cut, ".menu-item-open a"));
+        cut.Soon(() => Assert.Equal([$"{tag} Starred"], Links(cut, ".menu-item-open a")));
         Click(cut, ".menu-toggle", "Recently Viewed");
-        Assert.Single(cut.FindAll(".menu-item-open"));
-        Assert.Equal([$"{tag} Seen"], Links(cut, ".menu-item-open a"));
+        cut.Soon(() =>
+        {
+            Assert.Single(cut.FindAll(".menu-item-open"));
+            Assert.Equal([$"{tag} Seen"], Links(cut, ".menu-item-open a"));
+        });
     }
 
     [Fact]
@@ -108,9 +111,12 @@ public sealed class ReportNavigationTests(AppFactory app) : IClassFixture<AppFac
         box().Input(" abcd ");
         Assert.Contains("Type at least 5 characters to search", cut.Markup);
         box().Input($"{tag} find");
-        cut.WaitForAssertion(() => Assert.Equal(10, Links(cut).Count));
-        Assert.Equal($"{tag} Find 01", Links(cut)[0]);
-        Assert.Contains("2 more — refine search", cut.Markup);
+        cut.Soon(() =>
+        {
+            Assert.Equal(10, Links(cut).Count);
+            Assert.Equal($"{tag} Find 01", Links(cut)[0]);
+            Assert.Contains("2 more — refine search", cut.Markup);
+        });
         // The code matches as well as the name.
         box().Input($"{tag}-find-online");
         cut.WaitForAssertion(() => Assert.Contains("No reports match your search", cut.Markup));
@@ -147,8 +153,12 @@ public sealed class ReportNavigationTests(AppFactory app) : IClassFixture<AppFac
         Assert.True(cats.IndexOf("Mailboxes") < cats.IndexOf("Licenses") && cats.IndexOf("Licenses") < cats.IndexOf("Custom Things"));
 
         Click(cut, ".erp-view-all-reports-category", "Mailboxes");
-        var cards = cut.FindAll(".erp-view-all-reports-card").Where(c => c.TextContent.Contains(tag)).ToList();
-        Assert.Equal(2, cards.Count);
+        var cards = cut.Soon(() =>
+        {
+            var found = cut.FindAll(".erp-view-all-reports-card").Where(c => c.TextContent.Contains(tag)).ToList();
+            Assert.Equal(2, found.Count);
+            return found;
+        });
         Assert.Contains("Zulu", cards[0].TextContent); // SortOrder before name
         cards[1].QuerySelector("button")!.Click();
         cut.WaitForAssertion(() => Assert.EndsWith($"/reports/onprem/{m[1].Code}", ctx.Services.GetRequiredService<NavigationManager>().Uri));
@@ -174,9 +184,12 @@ public sealed class ReportNavigationTests(AppFactory app) : IClassFixture<AppFac
         await cut.InvokeAsync(() => Nav.RecordVisitAsync(r.Id));
         cut.WaitForAssertion(() => Assert.Contains("Recently Viewed", cut.Markup));
         Click(cut, ".menu-toggle", "Favorites");
-        Assert.Equal([$"{tag} Live"], Links(cut, ".menu-item-open a"));
         bool Locked() => cut.FindAll(".menu-item-open a").Single(a => a.TextContent.Contains(tag)).QuerySelector(".la-lock") is not null;
-        Assert.False(Locked());
+        cut.Soon(() =>
+        {
+            Assert.Equal([$"{tag} Live"], Links(cut, ".menu-item-open a"));
+            Assert.False(Locked());
+        });
 
         // A demo past its 30 days with an unreadable usage list counts as the free tier used up: every report locks.
         await SetPref("DevLicenseActivatedUtc", DateTimeOffset.UtcNow.AddDays(-40).ToString("O"));

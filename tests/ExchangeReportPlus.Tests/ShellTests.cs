@@ -108,16 +108,16 @@ public sealed class ShellTests(AppFactory app) : IClassFixture<AppFactory>
         ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
         var cut = ctx.Render<MainLayout>(p => p.Add(x => x.Body, (RenderFragment)(b => b.AddContent(0, "body"))));
 
-        cut.Find(".erp-topbar-user .btn-icon-mobile").Click();
-        var menu = cut.Find(".erp-user-menu");
+        cut.Soon(() => cut.Find(".erp-topbar-user .btn-icon-mobile")).Click();
+        var menu = cut.Soon(() => cut.Find(".erp-user-menu"));
         Assert.Equal("/settings /marketplace", string.Join(" ", menu.QuerySelectorAll("a").Select(a => a.GetAttribute("href"))));
         menu.QuerySelectorAll("button").Single(b => b.TextContent == "Sign out").Click();
-        Assert.EndsWith("/account/logout", ctx.Services.GetRequiredService<NavigationManager>().Uri);
+        cut.Soon(() => Assert.EndsWith("/account/logout", ctx.Services.GetRequiredService<NavigationManager>().Uri));
 
         scope.ServiceProvider.GetRequiredService<ToastService>().Success("Saved it.");
         cut.WaitForAssertion(() => Assert.Contains("Saved it.", cut.Find(".erp-toast-container").TextContent));
 
-        cut.FindAll("#kt_aside a").First(a => a.TextContent.Contains("View All Reports")).Click();
+        cut.Soon(() => cut.FindAll("#kt_aside a").First(a => a.TextContent.Contains("View All Reports"))).Click();
         cut.WaitForAssertion(() => Assert.Contains("View All Reports", cut.Find(".modal-title").TextContent));
     }
 
