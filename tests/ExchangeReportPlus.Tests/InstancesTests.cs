@@ -293,6 +293,7 @@ public sealed class InstancesTests(AppFactory app) : IClassFixture<AppFactory>, 
     [InlineData("10.0.0.21", "dc 01", "exadmin", "", "\"dc 01\" is not a valid IP address or FQDN")]
     [InlineData("exch01.fabrikam.local.", "", "exadmin", "", "Password is required when adding a new instance.")]
     [InlineData("exch01", "", "exadmin", Password, "Username must include the domain for WinRM")]
+    [InlineData(Host, "dc02.fabrikam.local", User, Password, "Could not connect to this instance: An Active Directory error 0x51")]
     public void On_prem_test_checks_run_in_order(string host, string dc, string user, string password, string expected)
     {
         using var ctx = Page(out var cut);

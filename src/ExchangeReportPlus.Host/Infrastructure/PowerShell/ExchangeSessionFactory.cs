@@ -17,13 +17,14 @@ public sealed record ExchangeConnection(ExchangeSession Session, string Message,
 public sealed class ExchangeSessionFactory
 {
     private const string OnPremConnectScript = """
-        param($Server, $Credential, $Strict)
+        param($Server, $Credential, $Strict, $DomainController)
         $ErrorActionPreference = 'Stop'
-        $options = @{}
+        $options = @{}; $dcOption = @{}
+        if ($DomainController) { $dcOption.DomainController = $DomainController }
         if (-not $Strict) { $options.SessionOption = New-PSSessionOption -SkipCACheck -SkipCNCheck -SkipRevocationCheck }
         $global:ExchangeSession = New-PSSession -ConfigurationName Microsoft.Exchange -ConnectionUri "https://$Server/PowerShell/" -Credential $Credential -Authentication Kerberos @options
         Import-PSSession -Session $global:ExchangeSession -DisableNameChecking -AllowClobber | Out-Null
-        $servers = @(Get-ExchangeServer)
+        $servers = @(Get-ExchangeServer @dcOption)
         [pscustomobject]@{ Servers = $servers.Count; DomainController = (Get-DomainController | Select-Object -First 1).DnsHostName }
         """;
 
@@ -74,6 +75,7 @@ public sealed class ExchangeSessionFactory
                     ["Server"] = host,
                     ["Credential"] = new PSCredential(onPrem.Username.Trim(), new NetworkCredential("", secret).SecurePassword),
                     ["Strict"] = onPrem.UseSecureConnection,
+                    ["DomainController"] = onPrem.DomainController.Trim(),
                 }, ct);
                 var servers = result.FirstOrDefault()?.Properties["Servers"]?.Value;
                 var dc = result.FirstOrDefault()?.Properties["DomainController"]?.Value as string;
