@@ -66,11 +66,20 @@ public partial class ApplicationErrors
     {
         filterSearch = v.GetValueOrDefault("search", string.Empty);
         // The preset callback is synchronous, so the reload is marshalled onto the renderer's
-        // context and not awaited.
+        // context and not awaited; it re-renders when the rows arrive, and a load error reaches
+        // the renderer as an event handler's would.
         _ = InvokeAsync(async () =>
         {
             currentPage = 1;
-            await LoadAsync();
+            try
+            {
+                await LoadAsync();
+                StateHasChanged();
+            }
+            catch (Exception ex)
+            {
+                await DispatchExceptionAsync(ex);
+            }
         });
     }
 

@@ -534,8 +534,20 @@ public class AuditLogs : ComponentBase
 
         // The preset callback is a synchronous Action, so the query starts through InvokeAsync on
         // the renderer's context and is not awaited. The filter fields are already set before it
-        // runs.
-        _ = InvokeAsync(async () => await ApplyFiltersAsync());
+        // runs; the page re-renders when the results arrive, and a query error reaches the
+        // renderer as an event handler's would.
+        _ = InvokeAsync(async () =>
+        {
+            try
+            {
+                await ApplyFiltersAsync();
+                StateHasChanged();
+            }
+            catch (Exception ex)
+            {
+                await DispatchExceptionAsync(ex);
+            }
+        });
     }
 
     // ══════════════════════════════════════════════════════════════════
