@@ -151,6 +151,11 @@ public sealed class InstancesTests(AppFactory app) : IClassFixture<AppFactory>, 
             Assert.Contains("Instance Details", cut.Markup);
             Assert.Contains("(stored encrypted)", cut.Markup);
         });
+
+        cut.FindAll("button[title='More actions']")[1].Click();
+        cut.FindAll("button[title='More actions']")[0].Click(); // a menu rendered earlier opens while another is open
+        cut.Soon(() => Assert.Equal(ctx.JSInterop.Invocations["erpActionMenu.arm"][^2].Arguments[2],
+            ctx.JSInterop.Invocations["erpActionMenu.disarm"][^1].Arguments[0])); // the closed menu's listener goes, not the new one's
     }
 
     [Fact]

@@ -126,7 +126,7 @@ public class AppActionMenu : ComponentBase, IAsyncDisposable
                 {
                     // JS calls can fail while prerendering or after the circuit drops; the state
                     // below is still reset.
-                    await JS.InvokeVoidAsync("erpActionMenu.disarm");
+                    await JS.InvokeVoidAsync("erpActionMenu.disarm", _menuId);
                 }
                 catch (InvalidOperationException)
                 {
@@ -154,7 +154,7 @@ public class AppActionMenu : ComponentBase, IAsyncDisposable
         try
         {
             // Arming after render makes _root point at the element just drawn.
-            await JS.InvokeVoidAsync("erpActionMenu.arm", _root, _dotNetRef);
+            await JS.InvokeVoidAsync("erpActionMenu.arm", _root, _dotNetRef, _menuId);
             _armed = true;
         }
         catch (InvalidOperationException)
@@ -176,7 +176,7 @@ public class AppActionMenu : ComponentBase, IAsyncDisposable
         {
             try
             {
-                await JS.InvokeVoidAsync("erpActionMenu.disarm");
+                await JS.InvokeVoidAsync("erpActionMenu.disarm", _menuId);
             }
             catch
             {
