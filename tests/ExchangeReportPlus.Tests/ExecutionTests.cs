@@ -399,6 +399,14 @@ public sealed class ExecutionTests(AppFactory app) : IClassFixture<AppFactory>, 
         Assert.Equal(10, (await Svc.RunAsync(id, await Instance(), NoParams)).RowCount);
     }
 
+    [Fact]
+    public void Number_columns_sort_whole_and_fractional_values_by_magnitude()
+    {
+        var rows = System.Text.Json.JsonSerializer.Deserialize<List<Dictionary<string, System.Text.Json.JsonElement>>>("""[{"N":10},{"N":2.5},{"N":3},{"N":1}]""")!;
+        string Sorted(bool ascending) => string.Join(" ", ReportGridSortHelper.SortRows(rows, "N", ascending, new ColumnDefinition { Field = "N", Type = "number" }).Select(r => r["N"]));
+        Assert.Equal(("1 2.5 3 10", "10 3 2.5 1"), (Sorted(true), Sorted(false)));
+    }
+
     [Theory]
     [InlineData(850, "", "850 ms", false, "")]
     [InlineData(2400, """{"Verify":12,"Script":1800}""", "2.4 s", true, "Verify 12 ms · Script 1.8 s")]

@@ -162,8 +162,10 @@ public static class ReportGridSortHelper
             return true;
 
         // A number or date column whose text does not parse counts as empty, so it joins the
-        // bottom group instead of sorting as text among parsed values.
+        // bottom group instead of sorting as text among parsed values. A JSON number, whole or
+        // fractional, always has a sort value.
         if (string.Equals(col?.Type, "number", StringComparison.OrdinalIgnoreCase)
+            && el.ValueKind != JsonValueKind.Number
             && !TryParseNumber(text, out _))
             return true;
 
@@ -361,10 +363,10 @@ public static class ReportGridSortHelper
         if (a is null) return -1;
         if (b is null) return 1;
 
-        // Same-typed values compare natively; a long against a double falls through to string
-        // comparison.
+        // Same-typed values compare natively; a long against a double compares as doubles.
         if (a is long la && b is long lb) return la.CompareTo(lb);
         if (a is double da && b is double db) return da.CompareTo(db);
+        if (a is long or double && b is long or double) return Convert.ToDouble(a).CompareTo(Convert.ToDouble(b));
         if (a is bool ba && b is bool bb) return ba.CompareTo(bb);
 
         if (a is string sa && b is string sb)
