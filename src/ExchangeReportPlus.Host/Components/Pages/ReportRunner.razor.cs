@@ -603,7 +603,7 @@ public partial class ReportRunner : IDisposable
 
     private string GetSortIconClass(ColumnDefinition col)
     {
-        if (!sortAsc)
+        if (sortAsc)
             return "la-sort-amount-asc";
 
         return "la-sort-amount-desc";

@@ -658,7 +658,7 @@ public class Results : ComponentBase
     }
 
     private string GetDetailSortIconClass(ColumnDefinition col) =>
-        !detailSortAsc ? "la-sort-amount-asc" : "la-sort-amount-desc";
+        detailSortAsc ? "la-sort-amount-asc" : "la-sort-amount-desc";
 
     /// <summary>
     /// Resolves the columns to show from the data itself. The first row's keys decide which fields
