@@ -1,4 +1,6 @@
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Routing;
 
 namespace ExchangeReportPlus.Host.Components.Layout;
 
@@ -14,7 +16,7 @@ public class NavMenu : ComponentBase
     /// must stay fixed literals, unique in this method, so the renderer can match frames when
     /// diffing. Give new entries fresh numbers instead of computing them.
     /// </summary>
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
         // Each Open call is matched by a Close in reverse order. A missing or misplaced Close
         // nests every following item wrongly.
@@ -34,14 +36,14 @@ public class NavMenu : ComponentBase
         __builder.AddAttribute(11, "class", "menu-item");
         __builder.AddAttribute(12, "aria-haspopup", "true");
         __builder.AddAttribute(13, "b-f0hfjgh3j5");
-        __builder.OpenComponent<Microsoft.AspNetCore.Components.Routing.NavLink>(14);
+        __builder.OpenComponent<NavLink>(14);
         __builder.AddComponentParameter(15, "class", "menu-link");
         __builder.AddComponentParameter(16, "href", "/");
         // All makes the link active only on an exact URL match. With the default prefix match, "/"
         // would mark Dashboard active on every page.
-        __builder.AddComponentParameter(17, "Match", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Microsoft.AspNetCore.Components.Routing.NavLinkMatch.All));
-        __builder.AddAttribute(18, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) => {
-            __builder2.OpenComponent<ExchangeReportPlus.Host.Components.Layout.NavMaskIcon>(19);
+        __builder.AddComponentParameter(17, "Match", NavLinkMatch.All);
+        __builder.AddAttribute(18, "ChildContent", (RenderFragment)((RenderTreeBuilder __builder2) => {
+            __builder2.OpenComponent<NavMaskIcon>(19);
             __builder2.AddComponentParameter(20, "Src", "/images/nav/dashboard.png");
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(21, "\r\n\r\n                ");
@@ -58,11 +60,11 @@ public class NavMenu : ComponentBase
         __builder.AddAttribute(26, "class", "menu-item");
         __builder.AddAttribute(27, "aria-haspopup", "true");
         __builder.AddAttribute(28, "b-f0hfjgh3j5");
-        __builder.OpenComponent<Microsoft.AspNetCore.Components.Routing.NavLink>(29);
+        __builder.OpenComponent<NavLink>(29);
         __builder.AddComponentParameter(30, "class", "menu-link");
         __builder.AddComponentParameter(31, "href", "/instances");
-        __builder.AddAttribute(32, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) => {
-            __builder2.OpenComponent<ExchangeReportPlus.Host.Components.Layout.NavMaskIcon>(33);
+        __builder.AddAttribute(32, "ChildContent", (RenderFragment)((RenderTreeBuilder __builder2) => {
+            __builder2.OpenComponent<NavMaskIcon>(33);
             __builder2.AddComponentParameter(34, "Src", "/images/nav/exchange-instances.png");
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(35, "\r\n                ");
@@ -74,7 +76,7 @@ public class NavMenu : ComponentBase
         __builder.AddMarkupContent(37, "\r\n\r\n        \r\n\r\n\r\n\r\n        ");
         // ReportNavPanel renders its own entries at this point, between Configuration and Logs,
         // and takes no parameters.
-        __builder.OpenComponent<ExchangeReportPlus.Host.Components.Layout.ReportNavPanel>(38);
+        __builder.OpenComponent<ReportNavPanel>(38);
         __builder.CloseComponent();
         __builder.AddMarkupContent(39, "\r\n\r\n        \r\n\r\n        ");
         __builder.AddMarkupContent(40, "<li class=\"menu-section mt-4\" b-f0hfjgh3j5><h4 class=\"menu-text\" b-f0hfjgh3j5>Logs</h4>\r\n\r\n            <i class=\"menu-icon flaticon-more-v2\" b-f0hfjgh3j5></i></li>\r\n\r\n\r\n\r\n        \r\n\r\n        ");
@@ -82,11 +84,11 @@ public class NavMenu : ComponentBase
         __builder.AddAttribute(42, "class", "menu-item");
         __builder.AddAttribute(43, "aria-haspopup", "true");
         __builder.AddAttribute(44, "b-f0hfjgh3j5");
-        __builder.OpenComponent<Microsoft.AspNetCore.Components.Routing.NavLink>(45);
+        __builder.OpenComponent<NavLink>(45);
         __builder.AddComponentParameter(46, "class", "menu-link");
         __builder.AddComponentParameter(47, "href", "/audit");
-        __builder.AddAttribute(48, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) => {
-            __builder2.OpenComponent<ExchangeReportPlus.Host.Components.Layout.NavMaskIcon>(49);
+        __builder.AddAttribute(48, "ChildContent", (RenderFragment)((RenderTreeBuilder __builder2) => {
+            __builder2.OpenComponent<NavMaskIcon>(49);
             __builder2.AddComponentParameter(50, "Src", "/images/nav/audit-logs.png");
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(51, "\r\n\r\n                ");
@@ -100,11 +102,11 @@ public class NavMenu : ComponentBase
         __builder.AddAttribute(55, "class", "menu-item");
         __builder.AddAttribute(56, "aria-haspopup", "true");
         __builder.AddAttribute(57, "b-f0hfjgh3j5");
-        __builder.OpenComponent<Microsoft.AspNetCore.Components.Routing.NavLink>(58);
+        __builder.OpenComponent<NavLink>(58);
         __builder.AddComponentParameter(59, "class", "menu-link");
         __builder.AddComponentParameter(60, "href", "/errors");
-        __builder.AddAttribute(61, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) => {
-            __builder2.OpenComponent<ExchangeReportPlus.Host.Components.Layout.NavMaskIcon>(62);
+        __builder.AddAttribute(61, "ChildContent", (RenderFragment)((RenderTreeBuilder __builder2) => {
+            __builder2.OpenComponent<NavMaskIcon>(62);
             __builder2.AddComponentParameter(63, "Src", "/images/nav/application-errors.png");
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(64, "\r\n\r\n                ");

@@ -1,17 +1,18 @@
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 
 namespace ExchangeReportPlus.Host.Components.Layout;
 
 public class ReconnectModal : ComponentBase
 {
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
         __builder.OpenElement(0, "script");
         __builder.AddAttribute(1, "type", "module");
         // Assets maps the logical path to the URL actually served. The script reference therefore
         // follows the app's asset mapping rather than a hard-coded path. The script lives in wwwroot:
         // the SDK takes a collocated .razor.js only beside a .razor file, and this component has none.
-        __builder.AddAttribute(2, "src", (string)(Assets["js/reconnect-modal.js"]));
+        __builder.AddAttribute(2, "src", Assets["js/reconnect-modal.js"]);
         __builder.AddAttribute(3, "b-1no6wrewmb");
         __builder.CloseElement();
         __builder.AddMarkupContent(4, "\r\n\r\n");
