@@ -7,6 +7,8 @@ using ExchangeReportPlus.Modules.ReportsCatalog;
 using ExchangeReportPlus.Shared.Licensing;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Routing;
 
 namespace ExchangeReportPlus.Host.Components.Shared;
 
@@ -36,21 +38,21 @@ public class ViewAllReportsModal : ComponentBase, IDisposable
     private ReportLicenseStatus? _licenseStatus;
     private string? _selectedCategory;
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
         __builder.OpenComponent<AppModal>(0);
-        __builder.AddComponentParameter(1, "IsOpen", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(ModalState.IsOpen));
+        __builder.AddComponentParameter(1, "IsOpen", ModalState.IsOpen);
         __builder.AddComponentParameter(
             2,
             "IsOpenChanged",
-            (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<bool>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<bool>(
+            EventCallback.Factory.Create<bool>(
                     this,
-                    new Func<bool, System.Threading.Tasks.Task>(OnIsOpenChanged))));
-        __builder.AddComponentParameter(3, "Title", (object)"View All Reports");
-        __builder.AddComponentParameter(4, "Size", (object)"xl");
-        __builder.AddComponentParameter(5, "BodyClass", (object)"erp-modal-body--view-all-reports");
-        __builder.AddComponentParameter(6, "CloseOnBackdrop", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
-        __builder.AddAttribute(7, "BodyContent", (MulticastDelegate)((Microsoft.AspNetCore.Components.RenderFragment)(__builder2 =>
+                    OnIsOpenChanged));
+        __builder.AddComponentParameter(3, "Title", "View All Reports");
+        __builder.AddComponentParameter(4, "Size", "xl");
+        __builder.AddComponentParameter(5, "BodyClass", "erp-modal-body--view-all-reports");
+        __builder.AddComponentParameter(6, "CloseOnBackdrop", true);
+        __builder.AddAttribute(7, "BodyContent", (RenderFragment)(__builder2 =>
         {
 			// A null state covers both the first load and the time after closing.
 			if (_state is null)
@@ -75,10 +77,10 @@ public class ViewAllReportsModal : ComponentBase, IDisposable
                     // A tab is disabled rather than hidden when its environment has no instance,
                     // so both choices remain visible.
                     __builder2.AddAttribute(17, "disabled", !_state.HasOnPremInstance);
-                    __builder2.AddAttribute<MouseEventArgs>(18, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, (Action)(() =>
+                    __builder2.AddAttribute<MouseEventArgs>(18, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
                     {
                         SetScope("OnPrem");
-                    })));
+                    }));
                     __builder2.AddMarkupContent(19, "\r\n                        Exchange Server\r\n                    ");
                     __builder2.CloseElement();
                     __builder2.AddMarkupContent(20, "\r\n                    ");
@@ -86,10 +88,10 @@ public class ViewAllReportsModal : ComponentBase, IDisposable
                     __builder2.AddAttribute(22, "type", "button");
                     __builder2.AddAttribute(23, "class", "erp-report-nav-scope-btn " + (_scope == "ExchangeOnline" ? "erp-report-nav-scope-btn--active erp-report-nav-scope-btn--online" : ""));
                     __builder2.AddAttribute(24, "disabled", !_state.HasExoInstance);
-                    __builder2.AddAttribute<MouseEventArgs>(25, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, (Action)(() =>
+                    __builder2.AddAttribute<MouseEventArgs>(25, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
                     {
                         SetScope("ExchangeOnline");
-                    })));
+                    }));
                     __builder2.AddMarkupContent(26, "\r\n                        Exchange Online\r\n                    ");
                     __builder2.CloseElement();
                     __builder2.CloseElement();
@@ -105,20 +107,16 @@ public class ViewAllReportsModal : ComponentBase, IDisposable
                     __builder2.OpenElement(30, "nav");
 					__builder2.AddAttribute(31, "class", "erp-view-all-reports-categories");
 					__builder2.AddAttribute(32, "aria-label", "Report categories");
-					using (var enumerator = BrowseGroups.GetEnumerator())
+					foreach (var group in BrowseGroups)
 					{
-						while (enumerator.MoveNext())
-						{
-							var group = enumerator.Current;
-							__builder2.OpenElement(33, "button");
-							__builder2.AddAttribute(34, "type", "button");
-							__builder2.AddAttribute(35, "class", "erp-view-all-reports-category " + (_selectedCategory == group.SubCategory ? "erp-view-all-reports-category--active" : ""));
-							// Each pass of the loop declares its own group variable, so every
-							// button's handler selects its own category.
-							__builder2.AddAttribute(36, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectCategory(group.SubCategory)));
-							__builder2.AddContent(37, group.SubCategory);
-							__builder2.CloseElement();
-						}
+						__builder2.OpenElement(33, "button");
+						__builder2.AddAttribute(34, "type", "button");
+						__builder2.AddAttribute(35, "class", "erp-view-all-reports-category " + (_selectedCategory == group.SubCategory ? "erp-view-all-reports-category--active" : ""));
+						// Each pass of the loop declares its own group variable, so every
+						// button's handler selects its own category.
+						__builder2.AddAttribute(36, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectCategory(group.SubCategory)));
+						__builder2.AddContent(37, group.SubCategory);
+						__builder2.CloseElement();
 					}
 					__builder2.CloseElement();
 					__builder2.OpenElement(38, "div");
@@ -129,61 +127,57 @@ public class ViewAllReportsModal : ComponentBase, IDisposable
                     }
 					else
 					{
-						using (var enumerator2 = SelectedGroup.Reports.GetEnumerator())
+						foreach (var report in SelectedGroup.Reports)
 						{
-							while (enumerator2.MoveNext())
+							var isLocked = IsReportLocked(report.Id);
+							__builder2.OpenElement(41, "div");
+							__builder2.AddAttribute(42, "class", "erp-view-all-reports-card");
+							__builder2.OpenElement(43, "div");
+							__builder2.AddAttribute(44, "class", "erp-view-all-reports-card-text");
+							__builder2.OpenElement(45, "div");
+							__builder2.AddAttribute(46, "class", "font-weight-bold text-dark");
+							if (isLocked)
 							{
-								var report = enumerator2.Current;
-								var isLocked = IsReportLocked(report.Id);
-								__builder2.OpenElement(41, "div");
-								__builder2.AddAttribute(42, "class", "erp-view-all-reports-card");
-								__builder2.OpenElement(43, "div");
-								__builder2.AddAttribute(44, "class", "erp-view-all-reports-card-text");
-								__builder2.OpenElement(45, "div");
-								__builder2.AddAttribute(46, "class", "font-weight-bold text-dark");
-								if (isLocked)
-								{
-                                    __builder2.AddMarkupContent(47, "<i class=\"la la-lock text-muted mr-1\" title=\"Report locked\"></i>");
-                                }
-								__builder2.AddContent(48, report.Name);
-								__builder2.CloseElement();
-								if (!string.IsNullOrWhiteSpace(report.Description))
-								{
-									__builder2.OpenElement(49, "div");
-									__builder2.AddAttribute(50, "class", "text-muted font-size-sm mt-1");
-									__builder2.AddContent(51, report.Description);
-									__builder2.CloseElement();
-                                }
-								__builder2.CloseElement();
-								__builder2.AddMarkupContent(52, "\r\n                                    ");
-								__builder2.OpenElement(53, "button");
-								__builder2.AddAttribute(54, "type", "button");
-								__builder2.AddAttribute(55, "class", "btn btn-sm btn-primary font-weight-bold flex-shrink-0");
-								__builder2.AddAttribute(56, "disabled", isLocked);
-								// Each card's handler captures its own report. The same lock test
-								// decides both the disabled state and the early return in
-								// OpenReportAsync.
-								__builder2.AddAttribute(57, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenReportAsync(report)));
-								__builder2.AddMarkupContent(58, "\r\n                                        Open\r\n                                    ");
-								__builder2.CloseElement();
+                                __builder2.AddMarkupContent(47, "<i class=\"la la-lock text-muted mr-1\" title=\"Report locked\"></i>");
+                            }
+							__builder2.AddContent(48, report.Name);
+							__builder2.CloseElement();
+							if (!string.IsNullOrWhiteSpace(report.Description))
+							{
+								__builder2.OpenElement(49, "div");
+								__builder2.AddAttribute(50, "class", "text-muted font-size-sm mt-1");
+								__builder2.AddContent(51, report.Description);
 								__builder2.CloseElement();
                             }
-						}
+							__builder2.CloseElement();
+							__builder2.AddMarkupContent(52, "\r\n                                    ");
+							__builder2.OpenElement(53, "button");
+							__builder2.AddAttribute(54, "type", "button");
+							__builder2.AddAttribute(55, "class", "btn btn-sm btn-primary font-weight-bold flex-shrink-0");
+							__builder2.AddAttribute(56, "disabled", isLocked);
+							// Each card's handler captures its own report. The same lock test
+							// decides both the disabled state and the early return in
+							// OpenReportAsync.
+							__builder2.AddAttribute(57, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenReportAsync(report)));
+							__builder2.AddMarkupContent(58, "\r\n                                        Open\r\n                                    ");
+							__builder2.CloseElement();
+							__builder2.CloseElement();
+                        }
 					}
 					__builder2.CloseElement();
                 }
 				__builder2.CloseElement();
             }
-        })));
-        __builder.AddAttribute(59, "FooterContent", (MulticastDelegate)((Microsoft.AspNetCore.Components.RenderFragment)(__builder2 =>
+        }));
+        __builder.AddAttribute(59, "FooterContent", (RenderFragment)(__builder2 =>
         {
             __builder2.OpenElement(60, "button");
             __builder2.AddAttribute(61, "type", "button");
             __builder2.AddAttribute(62, "class", "btn btn-light font-weight-bold");
-            __builder2.AddAttribute<MouseEventArgs>(63, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(CloseAsync)));
+            __builder2.AddAttribute<MouseEventArgs>(63, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseAsync));
             __builder2.AddContent(64, "Close");
             __builder2.CloseElement();
-        })));
+        }));
         __builder.CloseComponent();
     }
 
@@ -244,7 +238,7 @@ public class ViewAllReportsModal : ComponentBase, IDisposable
         });
     }
 
-    private void OnLocationChanged(object? sender, Microsoft.AspNetCore.Components.Routing.LocationChangedEventArgs e)
+    private void OnLocationChanged(object? sender, LocationChangedEventArgs e)
     {
         // Any page change closes an open dialog. This keeps it from staying over a different page.
         if (ModalState.IsOpen)
