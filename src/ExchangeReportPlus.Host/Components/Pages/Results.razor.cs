@@ -6,6 +6,8 @@ using ExchangeReportPlus.Modules.ReportsExecution;
 using ExchangeReportPlus.Modules.ReportsCatalog;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
 
 namespace ExchangeReportPlus.Host.Components.Pages;
 
@@ -18,7 +20,7 @@ namespace ExchangeReportPlus.Host.Components.Pages;
 public class Results : ComponentBase
 {
     [Inject] private IUserPreferencesService UserPrefs { get; set; } = null!;
-    [Inject] private Microsoft.JSInterop.IJSRuntime JS { get; set; } = null!;
+    [Inject] private IJSRuntime JS { get; set; } = null!;
     [Inject] private ReportsCatalogService CatalogService { get; set; } = null!;
     [Inject] private ReportExecutionService ExecutionService { get; set; } = null!;
 
@@ -54,7 +56,7 @@ public class Results : ComponentBase
     /// Column definitions from the report catalog for the run open in the modal. The list is empty
     /// until the definition lookup returns, or when the report has no definition.
     /// </summary>
-    private List<ExchangeReportPlus.Infrastructure.Database.ColumnDefinition> detailColumns = new List<ExchangeReportPlus.Infrastructure.Database.ColumnDefinition>();
+    private List<ColumnDefinition> detailColumns = new List<ColumnDefinition>();
     /// <summary>
     /// Empty means unsorted, and rows keep their stored order.
     /// </summary>
@@ -68,18 +70,18 @@ public class Results : ComponentBase
     /// </summary>
     private Guid deleteConfirmId;
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder) {
-        __builder.OpenComponent<Microsoft.AspNetCore.Components.Web.PageTitle>(0);
-        __builder.AddAttribute(1, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
+    protected override void BuildRenderTree(RenderTreeBuilder __builder) {
+        __builder.OpenComponent<PageTitle>(0);
+        __builder.AddAttribute(1, "ChildContent", (RenderFragment)((__builder2) => {
             __builder2.AddContent(2, AppBranding.PageTitle("Reports History"));
         }));
         __builder.CloseComponent();
         __builder.AddMarkupContent(3, "\r\n\r\n\r\n");
-        __builder.OpenComponent<ExchangeReportPlus.Host.Components.Shared.AppListFilters>(4);
-        __builder.AddComponentParameter(5, "EnableSavedFilters", (object?)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Boolean>(false));
-        __builder.AddComponentParameter(6, "OnSearch", (object?)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, ApplyFilters)));
-        __builder.AddComponentParameter(7, "OnReset", (object?)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, ResetFilters)));
-        __builder.AddAttribute(8, "FilterContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
+        __builder.OpenComponent<AppListFilters>(4);
+        __builder.AddComponentParameter(5, "EnableSavedFilters", false);
+        __builder.AddComponentParameter(6, "OnSearch", EventCallback.Factory.Create(this, ApplyFilters));
+        __builder.AddComponentParameter(7, "OnReset", EventCallback.Factory.Create(this, ResetFilters));
+        __builder.AddAttribute(8, "FilterContent", (RenderFragment)((__builder2) => {
             __builder2.OpenElement(9, "div");
             __builder2.AddAttribute(10, "class", "col-lg-4 col-md-6 mb-3");
             __builder2.AddMarkupContent(11, "<label class=\"font-weight-bold font-size-sm text-dark\">Report</label>\r\n            ");
@@ -87,8 +89,8 @@ public class Results : ComponentBase
             __builder2.AddAttribute(13, "type", "text");
             __builder2.AddAttribute(14, "class", "form-control form-control-solid form-control-sm");
             __builder2.AddAttribute(15, "placeholder", "Filter by report...");
-            __builder2.AddAttribute(16, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(filterReport));
-            __builder2.AddAttribute(17, "oninput", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => filterReport = __value, filterReport), filterReport));
+            __builder2.AddAttribute(16, "value", BindConverter.FormatValue(filterReport));
+            __builder2.AddAttribute(17, "oninput", EventCallback.Factory.CreateBinder(this, (string value) => filterReport = value, filterReport));
             __builder2.SetUpdatesAttributeName("value");
             __builder2.CloseElement();
             __builder2.CloseElement();
@@ -100,8 +102,8 @@ public class Results : ComponentBase
             __builder2.AddAttribute(23, "type", "text");
             __builder2.AddAttribute(24, "class", "form-control form-control-solid form-control-sm");
             __builder2.AddAttribute(25, "placeholder", "Filter by exchange instance...");
-            __builder2.AddAttribute(26, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(filterInstance));
-            __builder2.AddAttribute(27, "oninput", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => filterInstance = __value, filterInstance), filterInstance));
+            __builder2.AddAttribute(26, "value", BindConverter.FormatValue(filterInstance));
+            __builder2.AddAttribute(27, "oninput", EventCallback.Factory.CreateBinder(this, (string value) => filterInstance = value, filterInstance));
             __builder2.SetUpdatesAttributeName("value");
             __builder2.CloseElement();
             __builder2.CloseElement();
@@ -111,8 +113,8 @@ public class Results : ComponentBase
             __builder2.AddMarkupContent(31, "<label class=\"font-weight-bold font-size-sm text-dark\">Status</label>\r\n            ");
             __builder2.OpenElement(32, "select");
             __builder2.AddAttribute(33, "class", "form-control form-control-solid form-control-sm");
-            __builder2.AddAttribute(34, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(filterStatus));
-            __builder2.AddAttribute(35, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => filterStatus = __value, filterStatus), filterStatus));
+            __builder2.AddAttribute(34, "value", BindConverter.FormatValue(filterStatus));
+            __builder2.AddAttribute(35, "onchange", EventCallback.Factory.CreateBinder(this, (string value) => filterStatus = value, filterStatus));
             __builder2.SetUpdatesAttributeName("value");
             __builder2.OpenElement(36, "option");
             __builder2.AddAttribute(37, "value");
@@ -251,7 +253,7 @@ public class Results : ComponentBase
                     __builder.AddAttribute(114, "class", "btn btn-sm btn-icon btn-light btn-hover-success mr-1");
                     __builder.AddAttribute(115, "title", "View Results");
                     __builder.AddAttribute(116, "disabled", hostUninstalled);
-                    __builder.AddAttribute(117, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OpenDetailAsync(ex)));
+                    __builder.AddAttribute(117, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenDetailAsync(ex)));
                     __builder.AddMarkupContent(118, "<i class=\"la la-table icon-lg\"></i>");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(119, "\r\n                                            ");
@@ -259,7 +261,7 @@ public class Results : ComponentBase
                     __builder.AddAttribute(121, "class", "btn btn-sm btn-icon btn-light btn-hover-primary mr-1");
                     __builder.AddAttribute(122, "title", "Export CSV");
                     __builder.AddAttribute(123, "disabled", hostUninstalled);
-                    __builder.AddAttribute(124, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ExportCsv(ex)));
+                    __builder.AddAttribute(124, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ExportCsv(ex)));
                     __builder.AddMarkupContent(125, "<i class=\"la la-file-csv icon-lg\"></i>");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(126, "\r\n                                            ");
@@ -267,7 +269,7 @@ public class Results : ComponentBase
                     __builder.AddAttribute(128, "class", "btn btn-sm btn-icon btn-light btn-hover-danger mr-1");
                     __builder.AddAttribute(129, "title", "Export PDF");
                     __builder.AddAttribute(130, "disabled", hostUninstalled);
-                    __builder.AddAttribute(131, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ExportPdf(ex)));
+                    __builder.AddAttribute(131, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ExportPdf(ex)));
                     __builder.AddMarkupContent(132, "<i class=\"la la-file-pdf-o icon-lg\"></i>");
                     __builder.CloseElement();
                 }
@@ -275,7 +277,7 @@ public class Results : ComponentBase
                 __builder.AddAttribute(134, "class", "btn btn-sm btn-icon btn-light btn-hover-danger");
                 __builder.AddAttribute(135, "title", "Delete");
                 __builder.AddAttribute(136, "disabled", hostUninstalled);
-                __builder.AddAttribute(137, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OpenDeleteConfirm(ex)));
+                __builder.AddAttribute(137, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenDeleteConfirm(ex)));
                 __builder.AddMarkupContent(138, "<i class=\"la la-trash icon-lg\"></i>");
                 __builder.CloseElement();
                 __builder.CloseElement();
@@ -310,7 +312,7 @@ public class Results : ComponentBase
                 __builder.AddAttribute(153, "class", "btn btn-sm btn-light mr-1");
                 // Previous is disabled on the first page, so currentPage never drops below 1.
                 __builder.AddAttribute(154, "disabled", currentPage == 1);
-                __builder.AddAttribute(155, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => currentPage--));
+                __builder.AddAttribute(155, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => currentPage--));
                 __builder.AddMarkupContent(156, "<i class=\"la la-angle-left\"></i>");
                 __builder.CloseElement();
                 __builder.AddMarkupContent(157, "\r\n                        ");
@@ -319,7 +321,7 @@ public class Results : ComponentBase
                 // Next is disabled once this page reaches the total. With 40 records on page 2, 2
                 // * 20 >= 40, so there is no empty page 3.
                 __builder.AddAttribute(160, "disabled", currentPage * pageSize >= filtered.Count);
-                __builder.AddAttribute(161, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => currentPage++));
+                __builder.AddAttribute(161, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => currentPage++));
                 __builder.AddMarkupContent(162, "<i class=\"la la-angle-right\"></i>");
                 __builder.CloseElement();
                 __builder.CloseElement();
@@ -363,20 +365,20 @@ public class Results : ComponentBase
             __builder.AddAttribute(191, "class", "btn btn-sm btn-light-success font-weight-bold mr-2");
             // The modal's export buttons carry no uninstalled check. The modal itself can only be
             // opened from a row whose View button was enabled.
-            __builder.AddAttribute(192, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ExportCsv(detailExecution)));
+            __builder.AddAttribute(192, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ExportCsv(detailExecution)));
             __builder.AddMarkupContent(193, "<i class=\"la la-file-csv mr-1\"></i> Export CSV\r\n                        ");
             __builder.CloseElement();
             __builder.AddMarkupContent(194, "\r\n                        ");
             __builder.OpenElement(195, "button");
             __builder.AddAttribute(196, "class", "btn btn-sm btn-light-danger font-weight-bold mr-3");
-            __builder.AddAttribute(197, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ExportPdf(detailExecution)));
+            __builder.AddAttribute(197, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ExportPdf(detailExecution)));
             __builder.AddMarkupContent(198, "<i class=\"la la-file-pdf-o mr-1\"></i> Export PDF\r\n                        ");
             __builder.CloseElement();
             __builder.AddMarkupContent(199, "\r\n                        ");
             __builder.OpenElement(200, "button");
             __builder.AddAttribute(201, "type", "button");
             __builder.AddAttribute(202, "class", "close");
-            __builder.AddAttribute(203, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, CloseDetail));
+            __builder.AddAttribute(203, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseDetail));
             __builder.AddMarkupContent(204, "<i class=\"ki ki-close icon-sm text-muted\"></i>");
             __builder.CloseElement();
             __builder.CloseElement();
@@ -410,7 +412,7 @@ public class Results : ComponentBase
                     __builder.AddAttribute(217, "class", "text-muted font-weight-bolder font-size-sm " + (col.Sortable ? "erp-sortable" : ""));
                     // Clicks on non-sortable headers are swallowed here rather than left without a
                     // handler, so the header markup stays the same for every column.
-                    __builder.AddAttribute(218, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { if (col.Sortable) ToggleDetailSort(col.Field); }));
+                    __builder.AddAttribute(218, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { if (col.Sortable) ToggleDetailSort(col.Field); }));
                     __builder.AddAttribute(219, "style", "cursor:" + (col.Sortable ? "pointer" : "default"));
                     __builder.AddContent(220, col.Label);
                     // Only the active sort column shows a direction icon.
@@ -446,14 +448,14 @@ public class Results : ComponentBase
                         {
                             // Exact, case-sensitive match. Any other value, including empty, gets
                             // the warning style.
-                            var bc = raw switch
+                            var badgeClass = raw switch
                             {
                                 "Active" or "Enabled" => "label-light-success",
                                 "Disabled" => "label-light-danger",
                                 _ => "label-light-warning"
                             };
                             __builder.OpenElement(230, "span");
-                            __builder.AddAttribute(231, "class", "label " + bc + " label-inline font-weight-bold font-size-sm");
+                            __builder.AddAttribute(231, "class", "label " + badgeClass + " label-inline font-weight-bold font-size-sm");
                             __builder.AddContent(232, raw);
                             __builder.CloseElement();
                         }
@@ -475,8 +477,7 @@ public class Results : ComponentBase
                         {
                             // Only "True" or "true" counts as yes. Empty, "1", "TRUE" or anything
                             // else renders as No.
-                            var bv = raw is "True" or "true";
-                            if (bv)
+                            if (raw is "True" or "true")
                             {
                                 __builder.AddMarkupContent(239, "<span class=\"label label-light-success label-inline font-weight-bold font-size-sm\">Yes</span>");
                             }
@@ -506,7 +507,7 @@ public class Results : ComponentBase
             __builder.AddAttribute(246, "class", "modal-footer");
             __builder.OpenElement(247, "button");
             __builder.AddAttribute(248, "class", "btn btn-secondary font-weight-bold");
-            __builder.AddAttribute(249, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, CloseDetail));
+            __builder.AddAttribute(249, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseDetail));
             __builder.AddContent(250, "Close");
             __builder.CloseElement();
             __builder.CloseElement();
@@ -514,12 +515,12 @@ public class Results : ComponentBase
             __builder.CloseElement();
             __builder.CloseElement();
         }
-        __builder.OpenComponent<ExchangeReportPlus.Host.Components.Shared.AppModal>(251);
-        __builder.AddComponentParameter(252, "Title", (object?)"Confirm Delete");
-        __builder.AddComponentParameter(253, "Size", (object?)"lg");
-        __builder.AddComponentParameter(254, "IsOpen", (object?)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Boolean>(showDeleteConfirm));
-        __builder.AddComponentParameter(255, "IsOpenChanged", (object?)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<System.Boolean>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.Boolean>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => showDeleteConfirm = __value, showDeleteConfirm))));
-        __builder.AddAttribute(256, "BodyContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
+        __builder.OpenComponent<AppModal>(251);
+        __builder.AddComponentParameter(252, "Title", "Confirm Delete");
+        __builder.AddComponentParameter(253, "Size", "lg");
+        __builder.AddComponentParameter(254, "IsOpen", showDeleteConfirm);
+        __builder.AddComponentParameter(255, "IsOpenChanged", EventCallback.Factory.Create<bool>(this, value => showDeleteConfirm = value));
+        __builder.AddAttribute(256, "BodyContent", (RenderFragment)((__builder2) => {
             __builder2.OpenElement(257, "div");
             __builder2.AddAttribute(258, "class", "text-center py-4");
             __builder2.AddMarkupContent(259, "<span class=\"svg-icon svg-icon-5x svg-icon-danger mb-4 d-block\"><svg xmlns=\"http://www.w3.org/2000/svg\" width=\"48\" height=\"48\" viewBox=\"0 0 24 24\" fill=\"#F64E60\"><path d=\"M12,2C6.48,2,2,6.48,2,12s4.48,10,10,10s10-4.48,10-10S17.52,2,12,2z M13,17h-2v-2h2V17z M13,13h-2V7h2V13z\"></path></svg></span>\r\n            ");
@@ -532,16 +533,16 @@ public class Results : ComponentBase
             __builder2.AddMarkupContent(265, "<p class=\"text-muted font-size-xs\">The result data will be permanently removed.</p>");
             __builder2.CloseElement();
         }));
-        __builder.AddAttribute(266, "FooterContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
+        __builder.AddAttribute(266, "FooterContent", (RenderFragment)((__builder2) => {
             __builder2.OpenElement(267, "button");
             __builder2.AddAttribute(268, "class", "btn btn-secondary font-weight-bold mr-2");
-            __builder2.AddAttribute(269, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => showDeleteConfirm = false));
+            __builder2.AddAttribute(269, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => showDeleteConfirm = false));
             __builder2.AddContent(270, "Cancel");
             __builder2.CloseElement();
             __builder2.AddMarkupContent(271, "\r\n        ");
             __builder2.OpenElement(272, "button");
             __builder2.AddAttribute(273, "class", "btn btn-danger font-weight-bold");
-            __builder2.AddAttribute(274, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ConfirmDeleteAsync));
+            __builder2.AddAttribute(274, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ConfirmDeleteAsync));
             __builder2.AddMarkupContent(275, "<i class=\"flaticon2-delete icon-sm mr-1\"></i> Delete\r\n        ");
             __builder2.CloseElement();
         }));
@@ -577,8 +578,7 @@ public class Results : ComponentBase
         var total = await ExecutionService.CountAsync();
         // Requests page 1 with a page size one larger than the current count, so the whole history
         // arrives in a single call for in-memory filtering and paging.
-        var all_items = await ExecutionService.ListAsync(1, total + 1);
-        all = all_items.ToList();
+        all = (await ExecutionService.ListAsync(1, total + 1)).ToList();
         ApplyFilters();
         isLoading = false;
     }
@@ -615,7 +615,7 @@ public class Results : ComponentBase
     private async Task OpenDetailAsync(ReportExecutionDto ex)
     {
         detailExecution = ex;
-        detailColumns = new List<ExchangeReportPlus.Infrastructure.Database.ColumnDefinition>();
+        detailColumns = new List<ColumnDefinition>();
         // Sort state resets on every open, so a sort from a previous run never applies to columns
         // that may not exist here.
         detailSortField = string.Empty;
@@ -633,7 +633,7 @@ public class Results : ComponentBase
     private void CloseDetail()
     {
         detailExecution = null;
-        detailColumns = new List<ExchangeReportPlus.Infrastructure.Database.ColumnDefinition>();
+        detailColumns = new List<ColumnDefinition>();
         detailSortField = string.Empty;
         detailSortAsc = true;
     }
@@ -763,11 +763,10 @@ public class Results : ComponentBase
                 System.Globalization.DateTimeStyles.AllowWhiteSpaces, out dto))
             return trimmed;
 
-        var culture = System.Globalization.CultureInfo.InvariantCulture;
         // Converted to the local time zone of the process running this code, not the user's
         // preference. The invariant culture keeps month abbreviations in English, for example
         // "05/Mar/…" followed by "14:07:09".
-        return dto.ToLocalTime().ToString("dd/MMM/yyyy HH:mm:ss", culture);
+        return dto.ToLocalTime().ToString("dd/MMM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
     }
 
     private async Task ExportCsv(ReportExecutionDto ex)
