@@ -75,10 +75,10 @@ public class Instances : ComponentBase
     private readonly InstanceFormModel formModel = new();
 
     /// <summary>Instances whose connectivity test is currently in progress.</summary>
-    private readonly HashSet<Guid> isTestingId = new();
+    private readonly HashSet<Guid> testingIds = new();
 
     /// <summary>Instances whose live session reconnect is currently in progress.</summary>
-    private readonly HashSet<Guid> isReconnectingId = new();
+    private readonly HashSet<Guid> reconnectingIds = new();
 
     private bool showFormModal;
     private bool showSetupGuide;
@@ -101,7 +101,7 @@ public class Instances : ComponentBase
     /// <summary>
     /// This is set after each save and cleared about 3 seconds later by ClearHighlightAfterDelay.
     /// </summary>
-    private Guid? newlyAddedId;
+    private Guid? highlightedId;
 
     // delete confirm state
     private bool showDeleteConfirm;
@@ -707,8 +707,7 @@ public class Instances : ComponentBase
             // is already on disk at ExistingCertPath.
             if (formModel.Type == "ExchangeOnline" && formModel.CertFile is not null)
             {
-                var savedPath = await CertStore.SaveAsync(instanceId, formModel.CertFile);
-                certPath = savedPath;
+                certPath = await CertStore.SaveAsync(instanceId, formModel.CertFile);
             }
 
             var request = new SaveInstanceRequest(
@@ -738,9 +737,9 @@ public class Instances : ComponentBase
                     "Exchange instance created.", instanceName: saved.Name);
             }
 
-            // In Edit mode this also highlights the edited row, because newlyAddedId receives
+            // In Edit mode this also highlights the edited row, because highlightedId receives
             // saved.Id in both branches.
-            newlyAddedId = saved.Id;
+            highlightedId = saved.Id;
             showFormModal = false;
             ClearBanner();
             await LoadAsync();
@@ -772,14 +771,14 @@ public class Instances : ComponentBase
         }
     }
 
-    private async Task OpenTestAsync(ExchangeInstanceDto inst)
+    private async Task TestInstanceAsync(ExchangeInstanceDto inst)
     {
         // The id marks the row busy for the Test button while the check runs.
-        isTestingId.Add(inst.Id);
+        testingIds.Add(inst.Id);
         var result = await InstancesService.TestConnectivityAsync(inst.Id);
         // The id is removed outside any try block, so it is cleared only when
         // TestConnectivityAsync returns normally.
-        isTestingId.Remove(inst.Id);
+        testingIds.Remove(inst.Id);
 
         await AuditSvc.AppendAsync(AuditAction.InstanceTested, result.Success ? AuditStatus.Success : AuditStatus.Failed,
             inst.Name, result.Message, instanceName: inst.Name);
@@ -794,7 +793,7 @@ public class Instances : ComponentBase
     {
         // HashSet.Add returns false when a reconnect for this id is already running, so repeated
         // clicks do nothing until the first attempt finishes.
-        if (!isReconnectingId.Add(inst.Id))
+        if (!reconnectingIds.Add(inst.Id))
             return;
 
         try
@@ -841,7 +840,7 @@ public class Instances : ComponentBase
         {
             // The id is removed in finally so that a throw cannot leave the row stuck in the busy
             // state.
-            isReconnectingId.Remove(inst.Id);
+            reconnectingIds.Remove(inst.Id);
         }
     }
 
@@ -913,7 +912,7 @@ public class Instances : ComponentBase
     {
         // The 3000 ms delay sets how long the highlight row class stays on.
         await Task.Delay(3000);
-        newlyAddedId = null;
+        highlightedId = null;
         // InvokeAsync is used because the continuation after Task.Delay may run off the renderer's
         // synchronization context.
         await InvokeAsync(StateHasChanged);
@@ -986,8 +985,8 @@ public class Instances : ComponentBase
         builder.AddComponentParameter(1, "PageKey", "instances");
         // Search reloads from the service, which also reapplies the current filters, because the
         // filter inputs only update fields and do not filter on input.
-        builder.AddComponentParameter(2, "OnSearch", EventCallback.Factory.Create(this, new Func<Task>(LoadAsync)));
-        builder.AddComponentParameter(3, "OnReset", EventCallback.Factory.Create(this, new Action(ResetFilters)));
+        builder.AddComponentParameter(2, "OnSearch", EventCallback.Factory.Create(this, LoadAsync));
+        builder.AddComponentParameter(3, "OnReset", EventCallback.Factory.Create(this, ResetFilters));
         builder.AddComponentParameter(4, "GetCurrentValues", new Func<Dictionary<string, string>>(GetFilterValues));
         builder.AddComponentParameter(5, "OnPresetLoaded", new Action<Dictionary<string, string>>(ApplyPreset));
         builder.AddAttribute(6, "FilterContent", (RenderFragment)BuildFilterFields);
@@ -1153,7 +1152,7 @@ public class Instances : ComponentBase
     {
         builder.OpenElement(0, "tr");
         // The highlight class marks the row saved most recently until the delayed clear runs.
-        builder.AddAttribute(1, "class", newlyAddedId == inst.Id ? "erp-row-highlight" : "");
+        builder.AddAttribute(1, "class", highlightedId == inst.Id ? "erp-row-highlight" : "");
 
         builder.OpenElement(2, "td");
         builder.AddAttribute(3, "class", "pl-7 py-5");
@@ -1232,11 +1231,11 @@ public class Instances : ComponentBase
     {
         // Test and Reconnect share one busy flag per row, so neither can start while the other
         // runs.
-        var busy = isTestingId.Contains(inst.Id) || isReconnectingId.Contains(inst.Id);
+        var busy = testingIds.Contains(inst.Id) || reconnectingIds.Contains(inst.Id);
 
         builder.OpenElement(0, "button");
         builder.AddAttribute(1, "class", "btn btn-sm btn-light-primary font-weight-bold mr-1");
-        builder.AddAttribute(2, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenTestAsync(inst)));
+        builder.AddAttribute(2, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => TestInstanceAsync(inst)));
         builder.AddAttribute(3, "disabled", busy);
         if (busy)
             builder.AddMarkupContent(4, "<span class=\"spinner-border spinner-border-sm mr-1\" role=\"status\"></span>");
@@ -1305,7 +1304,7 @@ public class Instances : ComponentBase
 
         builder.OpenComponent<EditForm>(10);
         builder.AddComponentParameter(11, "Model", formModel);
-        builder.AddComponentParameter(12, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, new Func<Task>(SaveAsync)));
+        builder.AddComponentParameter(12, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, SaveAsync));
         // The EditContext argument is ignored. The fields read formModel directly, which is the
         // same object passed as Model.
         builder.AddAttribute(13, "ChildContent", (RenderFragment<EditContext>)(context => BuildFormFields));
