@@ -98,8 +98,7 @@ public partial class ApplicationErrors
 
     private async Task OpenDetailAsync(Guid id)
     {
-        var detail = await ErrorLogSvc.GetByIdAsync(id);
-        selectedDetail = detail;
+        selectedDetail = await ErrorLogSvc.GetByIdAsync(id);
         // The detail modal opens only when the lookup returns a row; an id cleared or deleted
         // since the list loaded leaves it closed.
         showDetailModal = selectedDetail is not null;

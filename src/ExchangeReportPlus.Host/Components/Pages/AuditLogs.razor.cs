@@ -71,8 +71,8 @@ public class AuditLogs : ComponentBase
 
         builder.OpenComponent<AppListFilters>(4);
         builder.AddComponentParameter(5, "PageKey", "audit-logs");
-        builder.AddComponentParameter(6, "OnSearch", EventCallback.Factory.Create(this, new Func<Task>(ApplyFiltersAsync)));
-        builder.AddComponentParameter(7, "OnReset", EventCallback.Factory.Create(this, new Func<Task>(ResetFiltersAsync)));
+        builder.AddComponentParameter(6, "OnSearch", EventCallback.Factory.Create(this, ApplyFiltersAsync));
+        builder.AddComponentParameter(7, "OnReset", EventCallback.Factory.Create(this, ResetFiltersAsync));
         builder.AddComponentParameter(8, "GetCurrentValues", new Func<Dictionary<string, string>>(GetFilterValues));
         builder.AddComponentParameter(9, "OnPresetLoaded", new Action<Dictionary<string, string>>(ApplyPreset));
         builder.AddAttribute(10, "FilterContent", (RenderFragment)RenderFilterContent);

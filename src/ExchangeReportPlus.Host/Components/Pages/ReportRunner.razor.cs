@@ -705,7 +705,7 @@ public partial class ReportRunner : IDisposable
         {
             // Parameters are stored as a flat string map; only QuotaStatus is read, to reproduce
             // the default sort of that run.
-            var map = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(ex.ParametersJson);
+            var map = JsonSerializer.Deserialize<Dictionary<string, string>>(ex.ParametersJson);
             if (map is not null && map.TryGetValue("QuotaStatus", out var qs) && !string.IsNullOrWhiteSpace(qs))
                 return qs;
         }
@@ -819,8 +819,7 @@ public partial class ReportRunner : IDisposable
 
     private async Task OpenHistoryModal()
     {
-        var all = await ExecutionService.ListForReportAsync(report!.Id);
-        historyItems = all.ToList();
+        historyItems = (await ExecutionService.ListForReportAsync(report!.Id)).ToList();
         showHistory = true;
         await AuditSvc.AppendAsync(AuditAction.HistoryOpened, AuditStatus.Success, report.Name, "Opened execution history.");
     }
@@ -845,8 +844,7 @@ public partial class ReportRunner : IDisposable
     private async Task ToggleFavoriteAsync()
     {
         if (report is null) return;
-        var now = await ReportNav.ToggleFavoriteAsync(report.Id);
-        isFavorite = now;
+        isFavorite = await ReportNav.ToggleFavoriteAsync(report.Id);
         Toast.Success(isFavorite ? "Added to favorites." : "Removed from favorites.");
     }
 

@@ -22,7 +22,7 @@ public partial class Settings
     private string? licenseStatusDisplay;
     private string? licenseTypeDisplay;
     private string? activationStatusDisplay;
-    private string? licenseExpiryLabel;
+    private string? licenseExpiryDisplay;
     private string licenseExpiryFieldLabel = "Expires on";
     private string LicenseStatusInputClass = string.Empty;
     private string ActivationStatusInputClass = string.Empty;
@@ -143,7 +143,7 @@ public partial class Settings
 
         licenseStatusDisplay = detail.LicenseStatusDisplay;
         licenseTypeDisplay = null;
-        licenseExpiryLabel = null;
+        licenseExpiryDisplay = null;
         activationStatusDisplay = detail.ActivationStatusDisplay;
         LicenseStatusInputClass = string.Empty;
         ActivationStatusInputClass = string.Empty;
@@ -213,7 +213,7 @@ public partial class Settings
         if (detail.IsDemoExpired)
         {
             licenseTypeDisplay = null;
-            licenseExpiryLabel = null;
+            licenseExpiryDisplay = null;
             activationStatusDisplay = null;
             if (licenseKeyUiMode is LicenseKeyUiMode.EnterNewKey or LicenseKeyUiMode.KeyAlreadyEntered)
                 showActivateButton = true;
@@ -243,7 +243,7 @@ public partial class Settings
 
     private void ApplyExpiryDisplay(LicenseDetailDto detail)
     {
-        // Monthly subscriptions never get an expiry row. licenseExpiryLabel stays null, so the
+        // Monthly subscriptions never get an expiry row. licenseExpiryDisplay stays null, so the
         // markup hides the field.
         if (detail.LicenseType == "MonthlySubscription")
             return;
@@ -253,7 +253,7 @@ public partial class Settings
             return;
 
         licenseExpiryFieldLabel = detail.ExpiryFieldLabel;
-        licenseExpiryLabel = FormatLicenseExpiryDate(expiry);
+        licenseExpiryDisplay = FormatLicenseExpiryDate(expiry);
     }
 
     private string FormatLicenseExpiryDate(DateOnly expiry)
