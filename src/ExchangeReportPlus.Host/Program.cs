@@ -15,6 +15,7 @@ using ExchangeReportPlus.Modules.ReportsExecution;
 using ExchangeReportPlus.Shared;
 using Microsoft.AspNetCore.Diagnostics;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Hosting.WindowsServices;
 
 namespace ExchangeReportPlus.Host;
 
@@ -81,7 +82,7 @@ public class Program
         // Ensure database exists with latest schema
         using (var scope = app.Services.CreateScope())
         {
-            var db = scope.ServiceProvider.GetRequiredService<Infrastructure.Database.ExchangeReportPlusDbContext>();
+            var db = scope.ServiceProvider.GetRequiredService<ExchangeReportPlusDbContext>();
             // EnsureCreated builds the schema only on an empty database and never alters existing
             // tables, which is why EnsureColumns follows to add later columns and tables.
             db.Database.EnsureCreated();
@@ -409,7 +410,7 @@ public class Program
     {
         // Running as a Windows service always disables HTTPS redirection and HSTS, whatever the
         // URL configuration says.
-        if (OperatingSystem.IsWindows() && global::Microsoft.Extensions.Hosting.WindowsServices.WindowsServiceHelpers.IsWindowsService())
+        if (OperatingSystem.IsWindows() && WindowsServiceHelpers.IsWindowsService())
         {
             return false;
         }

@@ -31,12 +31,10 @@ namespace ExchangeReportPlus.Host.Services
             // Only definitions with no marketplace removal time count as available.
             var reportCount = await _db.ReportDefinitions.CountAsync(r => r.HostMarketplaceRemovedUtc == null, ct);
 
-            var runWindow = s_runWindow;
-            var errorWindow = s_errorWindow;
             // Rolling windows end at the current instant, not at midnight, so runs7d covers
             // exactly 7×24 hours and exceptions72h exactly 72 hours.
-            var windowStart = now - runWindow;
-            var errorWindowStart = now - errorWindow;
+            var windowStart = now - s_runWindow;
+            var errorWindowStart = now - s_errorWindow;
 
             // Read the execution rows projected to only the columns the
             // aggregations need, then compute every metric from that single
@@ -84,12 +82,11 @@ namespace ExchangeReportPlus.Host.Services
             // exceptionsToday.
             int exceptions72h = recentOccurredAt.Count(t => t >= errorWindowStart);
 
-            var snapshot = new DashboardStats(
+            return new DashboardStats(
                 instanceCount, enabledInstances, reportCount,
                 runsToday, runs7d, failures7d,
                 exceptionsToday, exceptions72h,
                 topSuccess, topFailures);
-            return snapshot;
         }
     }
 }

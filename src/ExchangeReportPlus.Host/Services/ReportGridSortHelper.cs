@@ -153,8 +153,7 @@ public static class ReportGridSortHelper
         // column still sorts, but as text.
         if (el.ValueKind == JsonValueKind.String)
         {
-            var s = el.GetString();
-            return IsSentinelOrBlank(s);
+            return IsSentinelOrBlank(el.GetString());
         }
 
         var text = el.ToString();

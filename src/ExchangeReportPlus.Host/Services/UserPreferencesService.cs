@@ -11,7 +11,7 @@ public sealed record DateFormatOption(string Value, string Label, bool IncludesT
 /// Holds the date display format in memory after InitializeAsync or SetDateFormatAsync; until then
 /// it formats with DefaultDateFormat.
 /// </summary>
-public sealed class UserPreferencesService(ExchangeReportPlus.Infrastructure.Database.ExchangeReportPlusDbContext db) : IUserPreferencesService
+public sealed class UserPreferencesService(ExchangeReportPlusDbContext db) : IUserPreferencesService
 {
     public const string DefaultDateFormat = "dd/MMM/yyyy";
 
@@ -48,7 +48,7 @@ public sealed class UserPreferencesService(ExchangeReportPlus.Infrastructure.Dat
         var value = string.IsNullOrWhiteSpace(format) ? DefaultDateFormat : format.Trim();
         var row = await db.AppPreferences.FirstOrDefaultAsync(x => x.Key == "DateDisplayFormat", ct);
         if (row is null)
-            db.AppPreferences.Add(new ExchangeReportPlus.Infrastructure.Database.AppPreference { Key = "DateDisplayFormat", Value = value });
+            db.AppPreferences.Add(new AppPreference { Key = "DateDisplayFormat", Value = value });
         else
             row.Value = value;
         await db.SaveChangesAsync(ct);

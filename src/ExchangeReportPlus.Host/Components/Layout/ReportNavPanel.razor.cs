@@ -352,7 +352,7 @@ public class ReportNavPanel : ComponentBase, IDisposable
     /// <summary>
     /// Trimmed length must be at least 5; e.g. "  abcd " has 4 characters and does not search.
     /// </summary>
-    private bool IsSearchActive => _debouncedFilter.Trim().Length >= 5;
+    private bool IsSearchActive => _debouncedFilter.Trim().Length >= ReportNavigationService.MinSearchLength;
 
     /// <summary>
     /// Null means no meta line: either state is still loading or there are results to show.
