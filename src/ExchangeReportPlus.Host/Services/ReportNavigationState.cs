@@ -6,7 +6,7 @@ namespace ExchangeReportPlus.Host.Services;
 /// Shell-lifetime cache of the report navigation surface (My Reports, instance indicators,
 /// favorites, recently viewed). Held across render-mode re-instantiations of MainLayout so the
 /// shell does not need to re-query the database on every page navigation. Hub-side refreshes
-/// live on <see cref="IReportsCacheInvalidator"/>.
+/// live on <see cref="IReportMenuRefreshHub"/>.
 /// </summary>
 public sealed record ReportNavigationState(
     IReadOnlyList<ReportNavItemDto> AvailableReports,

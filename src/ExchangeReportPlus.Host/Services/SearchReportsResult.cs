@@ -3,9 +3,9 @@ using ExchangeReportPlus.Modules.ReportsCatalog;
 namespace ExchangeReportPlus.Host.Services;
 
 /// <summary>
-/// Result of <see cref="IReportSearchService.SearchAsync"/> for the cmd-k modal. <see cref="Results"/>
-/// is capped to the modal page size; <see cref="TotalMatches"/> reflects the full server-side hit
-/// count so the footer can render "Showing N of M" when truncated.
+/// Result of <see cref="ReportNavigationService.SearchReports"/> for the report menu search. <see cref="Results"/>
+/// is capped to the requested count; <see cref="TotalMatches"/> reflects the full hit count so the
+/// menu can render "N more — refine search" when truncated.
 /// </summary>
 public sealed record SearchReportsResult(
     IReadOnlyList<ReportNavItemDto> Results,
